@@ -1,0 +1,57 @@
+using AuthenticationClient.Utils;
+using AuthenticationClient.Utils.Mail;
+using AuthenticationClient.ViewModels.Commands;
+using Common.Constants;
+using Common.Models;
+using Common.Models.Messages.Internal;
+using Common.Models.OperationResults;
+using Common.NetFX;
+using Common.Payloads;
+using Common.Utils;
+using CommunityToolkit.Mvvm.Messaging;
+using Newtonsoft.Json;
+using NLog;
+using System;
+using System.Security;
+using System.Windows.Controls;
+using Tokens.Implementations;
+using Tokens.Models;
+
+namespace AuthenticationClient.ViewModels
+{
+    public class SignatureViewModel : AuthenticationViewModel
+    {
+        public override string SubmitPinLabel
+        {
+            get
+            {
+                return AuthenticationClient.Properties.Resources.General_PerformSignature;
+            }
+        }
+
+        public SignatureViewModel(Action signingInProgress, Action signingComplete, Action<NotificationMessage> signingFailed)
+            : base(signingInProgress, signingComplete, signingFailed)
+        {
+        }
+
+        public override bool CanExecuteAuthenticationCommand(object parameter)
+        {
+            if (isAuthenticationExecuting)
+            {
+                Log.Debug("Authentication is already executing");
+                return false;
+            }
+
+            bool showSignTransaction = WeakReferenceMessenger.Default.Send<GetSignMessageShownRequest>();
+            if (ClientConfiguration == null)
+            {
+                Log.Error("No client configuration has been set.");
+                return false;
+            }
+            var pin = (parameter as PasswordBox).SecurePassword;
+            if (showSignTransaction && pin.Length >= ClientConfiguration.MinLengthPin)
+                return true;
+            return false;
+        }
+    }
+}
