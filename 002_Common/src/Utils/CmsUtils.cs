@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using NLog;
-using Be.IO;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.X509;

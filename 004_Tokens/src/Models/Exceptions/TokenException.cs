@@ -1,0 +1,9 @@
+using System;
+
+namespace Tokens.Models.Exceptions
+{
+    public class TokenException : Exception
+    {
+        public TokenException(string message) : base(message) { }
+    }
+}
