@@ -345,7 +345,7 @@ namespace Common.Utils
             for (int i = 0; i < base64encoded.Length; i++)
             {
                 s.Append(base64encoded[i]);
-                if (space < width - 1)
+                if (space < width)
                 {
                     space++;
                 }
