@@ -90,12 +90,25 @@ namespace Security.Tests.Common
             Assert.False(CertUtils.VerifySignature(Encoding.UTF8.GetBytes("challengf"), signature, Dotnet(HolderCertificate)));
         }
 
-        [Fact]
+        // Mono's PKCS#12 loader refuses the MAC-less PFX that a null password gives (MonoBtlsPkcs12.Import failed).
+        [WindowsFact]
         public void ConvertBCX509Certificate_KeepsTheCertificate()
         {
             var certificate = CertUtils.ConvertBCX509Certificate(HolderCertificate);
             Assert.Equal(HolderCertificate.GetEncoded(), certificate.RawData);
             Assert.False(certificate.HasPrivateKey);
+        }
+    }
+}
+
+namespace Security.Tests
+{
+    /// <summary>A test that runs on the .NET Framework only, not under Mono.</summary>
+    public sealed class WindowsFactAttribute : Xunit.FactAttribute
+    {
+        public WindowsFactAttribute()
+        {
+            if (System.Type.GetType("Mono.Runtime") != null) Skip = "Platform limit of Mono";
         }
     }
 }
