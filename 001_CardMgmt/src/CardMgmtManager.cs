@@ -81,7 +81,7 @@ namespace CardMgmt
 		public ICardMgmtManager Initialize(ILocalConfiguration settings, Func<AuthenticationInfo> getAuthenticationInfo, Action<CardMgmtServiceException> errorHandler = null)
 		{
 			this.errorHandler = errorHandler;
-			stompHeaders = new Dictionary<string, string> { { "accepted-version", AcceptableStompVersion } };
+			stompHeaders = new Dictionary<string, string> { { "accept-version", AcceptableStompVersion } };
 			if (Log.IsDebugEnabled) { Log.Debug("Using STOMP headers: {0}", Newtonsoft.Json.JsonConvert.SerializeObject(stompHeaders)); }
 
 			TokenManager.Instance.TokensChanged += TokensChanged;
@@ -222,7 +222,7 @@ namespace CardMgmt
 				connected = false;
 				connectionMode = ConnectionModeType.NotAuthenticated;
 				activeCertificate = null;
-				stompHeaders = new Dictionary<string, string> { { "accepted-version", AcceptableStompVersion }	};
+				stompHeaders = new Dictionary<string, string> { { "accept-version", AcceptableStompVersion }	};
 			}
 			catch (Exception e)
 			{

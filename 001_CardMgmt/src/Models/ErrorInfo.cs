@@ -143,6 +143,12 @@ namespace CardMgmt.Models
         /// Unblocking of card failed.
         /// </summary>
         [EnumMember(Value = "card_unblock_failed")]
-        CardUnblockFailed
+        CardUnblockFailed,
+
+        /// <summary>
+        /// Activation of card failed.
+        /// </summary>
+        [EnumMember(Value = "card_activation_failed")]
+        CardActivationFailed
     }
 }

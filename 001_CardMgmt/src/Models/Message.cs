@@ -1,5 +1,6 @@
 using Common.Models;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CardMgmt.Models
 {
@@ -30,6 +31,21 @@ namespace CardMgmt.Models
         /// </summary>
         [JsonProperty("ver")]
         public string Version { get; set; } = DefaultVersion;
+
+        /// <summary>
+        /// Returns the body as the given model (after parsing, the body is a JSON token).
+        /// </summary>
+        /// <typeparam name="T">Type of the body model.</typeparam>
+        /// <returns>The body, or the default of <c>T</c> when there is no body.</returns>
+        public T GetBody<T>()
+        {
+            if (Body is T body)
+            {
+                return body;
+            }
+
+            return Body == null ? default : JToken.FromObject(Body).ToObject<T>();
+        }
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ namespace CardMgmt.Processors {
   using CardMgmt.Models.Messages.Cms;
   using CardMgmt.Models.Messages.Internal;
   using CardMgmt.Utils;
-  using Common.Interfaces;
   using Common.Models;
   using Common.Models.Messages.Internal;
   using Common.Utils;
@@ -168,7 +167,7 @@ namespace CardMgmt.Processors {
           Log.Debug("User was not logged in as required by card operation when processing message. Token login will be requested.");
           WeakReferenceMessenger.Default.Send(new PerformTokenLoginRequest() {
             Token = this.tokenToProcess,
-            PinType = PinType.SoPin,
+            PinType = PinType.PIN1,
             Message = "Vänligen ange legitimeringskoden (PIN1) för att slutföra åtgärden",
             SuccessCallback = () => {
               // On success login, process the message again
@@ -222,10 +221,10 @@ namespace CardMgmt.Processors {
 
           WeakReferenceMessenger.Default.Send(new PerformTokenLoginRequest() {
             Token = this.tokenToProcess,
-            PinType = PinType.UserPin,
+            PinType = PinType.PIN2,
             Message = "Vänligen ange underskriftskoden (PIN2) för att skapa en ny certifikatsbegäran",
             SuccessCallback = () => {
-              pkcs10 = this.tokenToProcess.GenerateCsr(PinType.UserPin, genCsrReq.Subject, genCsrReq.KeySpecification);
+              pkcs10 = this.tokenToProcess.GenerateCsr(PinType.PIN2, genCsrReq.Subject, genCsrReq.KeySpecification);
 
               // Send response
               response = MessageUtils.CreateGenCsrResp(genCsrReq.Id, pkcs10, genCsrReq.KeySpecification.KeyId, request.Header.Id);
@@ -244,7 +243,7 @@ namespace CardMgmt.Processors {
           });
         } else {
           // Regular certificate requires the token's SO PIN (PIN1)
-          pkcs10 = this.tokenToProcess.GenerateCsr(PinType.SoPin, genCsrReq.Subject, genCsrReq.KeySpecification);
+          pkcs10 = this.tokenToProcess.GenerateCsr(PinType.PIN1, genCsrReq.Subject, genCsrReq.KeySpecification);
 
           // Send response
           if (pkcs10 != null) {
@@ -406,7 +405,7 @@ namespace CardMgmt.Processors {
       // Get available readers
       ConnectionModeType mode = WeakReferenceMessenger.Default.Send<GetConnectionModeRequest>().Response;
       var tokenInfo = WeakReferenceMessenger.Default.Send<GetActiveTokenRequest>().Response;
-      string tokenReader = tokenInfo.Token.GetTokenSlots()[PinType.SoPin].GetSlotInfo().SlotDescription;
+      string tokenReader = tokenInfo.Token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription;
 
 
       List<ReaderInfo> availableReaders;
@@ -470,12 +469,12 @@ namespace CardMgmt.Processors {
         }
 
         List<FetchPukEntry> fetchPukEntries = new List<FetchPukEntry>();
-        if (this.tokenToProcess.IsPinBlocked(PinType.SoPin)) {
-          fetchPukEntries.Add(new FetchPukEntry() { PinType = PinType.SoPin, Type = UnblockType.Puk });
+        if (this.tokenToProcess.IsPinBlocked(PinType.PIN1)) {
+          fetchPukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN1, Type = UnblockType.Puk });
         }
 
-        if (this.tokenToProcess.IsPinBlocked(PinType.UserPin)) {
-          fetchPukEntries.Add(new FetchPukEntry() { PinType = PinType.UserPin, Type = UnblockType.Puk });
+        if (this.tokenToProcess.IsPinBlocked(PinType.PIN2)) {
+          fetchPukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN2, Type = UnblockType.Puk });
         }
 
         fetchPukInfoCms.FetchPukEntries = fetchPukEntries;
@@ -488,8 +487,8 @@ namespace CardMgmt.Processors {
         byte[] dataToSign = Encoding.UTF8.GetBytes(fetchPukMessage.ToJson());
 
         if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes) == true) {
-          using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.SoPin].Factories.MechanismFactory.Create(CKM.CKM_SHA512_RSA_PKCS);
-          cmsBytes = CmsUtils.GenerateDelaySignCmsData(activeToken.Sign(PinType.SoPin, x509AuthCert, hash, mechanism), dataToSign, signedAttributes, DotNetUtilities.FromX509Certificate(x509AuthCert));
+          using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
+          cmsBytes = CmsUtils.GenerateDelaySignCmsData(activeToken.Sign(PinType.PIN1, x509AuthCert, hash, mechanism), dataToSign, signedAttributes, DotNetUtilities.FromX509Certificate(x509AuthCert));
         }
 
         if (cmsBytes != null) {
@@ -552,9 +551,9 @@ namespace CardMgmt.Processors {
         byte[] dataToSign = Encoding.UTF8.GetBytes(fetchPukMessage.ToJson());
 
         if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes) == true) {
-          using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.SoPin].Factories.MechanismFactory.Create(CKM.CKM_SHA512_RSA_PKCS);
+          using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
           Log.Debug("Performing sign operation ({0})", x509AuthCert.Subject);
-          var signature = activeToken.Sign(PinType.SoPin, x509AuthCert, hash, mechanism);
+          var signature = activeToken.Sign(PinType.PIN1, x509AuthCert, hash, mechanism);
           Log.Debug("Signature operation completed");
 
           cmsBytes = CmsUtils.GenerateDelaySignCmsData(signature, dataToSign, signedAttributes, DotNetUtilities.FromX509Certificate(x509AuthCert));
@@ -662,7 +661,7 @@ namespace CardMgmt.Processors {
           }
         }
 
-        response = MessageUtils.CreateBlockPinResp(GetTokenInfo(this.tokenToProcess), request.Header.Id);
+        response = MessageUtils.CreateLogoutPinResp(GetTokenInfo(this.tokenToProcess), request.Header.Id);
       } else {
         response = MessageUtils.CreateErrorResp(MessageNameType.LogoutPinResp, ErrorNameType.TokenNotFound, "Invalid tokenId", request.Header.Id);
       }
@@ -691,10 +690,10 @@ namespace CardMgmt.Processors {
 
         // Loop through all available tokens and check the serial number and reader id
         foreach (IToken token in availableTokens) {
-          string tmpReaderId = token.GetTokenSlots()[PinType.SoPin].GetSlotInfo().SlotDescription;
+          string tmpReaderId = token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription;
           if (getTokenReq.TokenId != null && getTokenReq.TokenId == token.GetSerialNumber()) {
             foundToken = token;
-          } else if (getTokenReq.ReaderId != null && getTokenReq.ReaderId == token.GetTokenSlots()[PinType.SoPin].GetSlotInfo().SlotDescription) {
+          } else if (getTokenReq.ReaderId != null && getTokenReq.ReaderId == token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription) {
             foundToken = token;
           }
 
@@ -764,7 +763,7 @@ namespace CardMgmt.Processors {
     public static TokenInfo GetTokenInfo(IToken token) {
       TokenInfo tokenInfo = null;
       if (token != null) {
-        ISlot slot = token.GetTokenSlots()[PinType.SoPin];
+        ISlot slot = token.GetTokenSlots()[PinType.PIN1];
         tokenInfo = new TokenInfo() {
           TokenId = token.GetSerialNumber(),
           TokenContainer = TokenContainerType.HardToken,
@@ -774,46 +773,46 @@ namespace CardMgmt.Processors {
         };
 
         // SO PIN
-        ITokenFlags pinTryCounters = token.GetTokenFlags(PinType.SoPin);
+        ITokenFlags pinTryCounters = token.GetTokenFlags(PinType.PIN1);
         PinStatusType status;
-        if (token.IsPukBlocked(PinType.SoPin)) {
+        if (token.IsPukBlocked(PinType.PIN1)) {
           status = PinStatusType.PukBlocked;
-        } else if (token.IsPinBlocked(PinType.SoPin)) {
+        } else if (token.IsPinBlocked(PinType.PIN1)) {
           status = PinStatusType.PinBlocked;
         } else {
           status = PinStatusType.PinActive;
         }
 
         tokenInfo.PinInfos.Add(new PinInfo() {
-          PinId = PinType.SoPin,
+          PinId = PinType.PIN1,
           Status = status,
           PinLastTry = pinTryCounters.UserPinFinalTry,
         });
 
         // USER PIN
-        ITokenFlags userPinTryCounters = token.GetTokenFlags(PinType.UserPin);
+        ITokenFlags userPinTryCounters = token.GetTokenFlags(PinType.PIN2);
         PinStatusType userPinStatus;
-        if (token.IsPukBlocked(PinType.UserPin)) {
+        if (token.IsPukBlocked(PinType.PIN2)) {
           userPinStatus = PinStatusType.PukBlocked;
-        } else if (token.IsPinBlocked(PinType.UserPin)) {
+        } else if (token.IsPinBlocked(PinType.PIN2)) {
           userPinStatus = PinStatusType.PinBlocked;
         } else {
           userPinStatus = PinStatusType.PinActive;
         }
 
         tokenInfo.PinInfos.Add(new PinInfo() {
-          PinId = PinType.UserPin,
+          PinId = PinType.PIN2,
           Status = userPinStatus,
           PinLastTry = userPinTryCounters.UserPinFinalTry,
         });
 
         // Certificates belonging to SO PIN
-        foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.SoPin)) {
+        foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.PIN1)) {
           tokenInfo.Certificates.Add(new CertificateInfo(x509TokenCertificate, null));
         }
 
         // Certificates belonging to USER PIN
-        foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.UserPin)) {
+        foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.PIN2)) {
           tokenInfo.Certificates.Add(new CertificateInfo(x509TokenCertificate, null));
         }
       }

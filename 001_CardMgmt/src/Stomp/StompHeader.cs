@@ -13,5 +13,11 @@ namespace CardMgmt.Stomp
         public static readonly string ContentType = "content-type";
         // The number of bytes the Body of the message takes up
         public static readonly string ContentLength = "content-length";
+        // The id of the subscription a MESSAGE frame is delivered to
+        public static readonly string Subscription = "subscription";
+        // The host a CONNECT frame is meant for
+        public static readonly string Host = "host";
+        // The error description of an ERROR frame
+        public static readonly string Message = "message";
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 
 using Attribute = CardMgmt.Models.Attribute;
+using TokenInfo = CardMgmt.Models.TokenInfo;
 using Token.Models;
 using Tokens.Models;
 

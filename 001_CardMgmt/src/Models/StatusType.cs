@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using System.Runtime.Serialization;
+
+namespace CardMgmt.Models
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum StatusType
+    {
+        [EnumMember(Value = "success")]
+        Success
+    }
+}
