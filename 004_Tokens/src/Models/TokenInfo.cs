@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
+using Common.Models;
+using Common.Utils;
 using Tokens.Implementations;
 
 namespace Tokens.Models
@@ -12,7 +14,18 @@ namespace Tokens.Models
         public TokenInfo(IToken token)
         {
             Token = token;
-            // TODO(tokens helper): fill TokenSerialNumber, PersonDisplayName, CredentialIds
+            TokenSerialNumber = token.GetSerialNumber();
+            foreach (PinType pinType in token.GetSupportedPINTypes())
+            {
+                foreach (X509TokenCertificate certificate in token.GetCertificates(pinType))
+                {
+                    CredentialIds[CertUtils.GetCredentialId(certificate)] = certificate;
+                    if (pinType == PinType.PIN1 && PersonDisplayName == null)
+                    {
+                        PersonDisplayName = CertUtils.GetDNComponent(certificate.Subject, "CN");
+                    }
+                }
+            }
         }
 
         public IToken Token { get; }
