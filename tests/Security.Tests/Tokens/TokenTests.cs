@@ -1,3 +1,4 @@
+// Namespace TokenLayer, not Tokens: a namespace Security.Tests.Tokens would hide the product's Tokens namespace from the other tests.
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -20,7 +21,7 @@ using Tokens.Models;
 using Tokens.Models.Exceptions;
 using Xunit;
 
-namespace Security.Tests.Tokens
+namespace Security.Tests.TokenLayer
 {
     public class TokenTests
     {
