@@ -59,7 +59,7 @@ namespace AuthenticationClient
                 if (ApplicationManager.LocalSettings.EnableCardMgmt && CardMgmtManager.Instance.IsConnected())
                 {
                     Log.Debug("Sending client closed event to card management service");
-                    CardMgmtManager.Instance.SendEvent(MessageNameType.ClientClosed, null);
+                    CardMgmtManager.Instance.SendEvent(MessageNameType.ClientClosedEvent, null);
                 }
             }
             catch (Exception exception)

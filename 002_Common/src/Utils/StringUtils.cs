@@ -69,7 +69,7 @@ namespace Common.Utils
                 });
         }
 
-        public static SecureString ToSecureString(string s)
+        public static SecureString ToSecureString(this string s)
         {
             SecureString secureString = new SecureString();
 

@@ -1,5 +1,6 @@
 using AuthenticationClient.Services;
 using AuthenticationClient.Utils;
+using AuthenticationClient.ViewModels.Commands;
 using CardMgmt;
 using CardMgmt.Models.Exceptions;
 using CardMgmt.Models.Messages.Internal;
@@ -193,9 +194,9 @@ namespace AuthenticationClient.ViewModels
                                 out byte[] encryptedContentEncryptionKey, out byte[] encryptionParameters))
                             {
                                 // Decrypt content encryption key
-                                using (IMechanism mechanism = activeToken.GetTokenSlots()[PinType.AUTH].Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
+                                using (IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
                                 {
-                                    byte[] contentEncryptionKey = activeToken.Decrypt(PinType.AUTH, cert, encryptedContentEncryptionKey, mechanism);
+                                    byte[] contentEncryptionKey = activeToken.Decrypt(PinType.PIN1, cert, encryptedContentEncryptionKey, mechanism);
                                     byte[] decryptedMessage = CmsUtils.GetCmsDataContent(CmsUtils.PerformDelayDecryptCmsData(encryptedData, contentEncryptionKey, encryptionParameters));
                                     pukInfo = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(decryptedMessage)).GetBody<PukInfo>();
                                 }
@@ -216,10 +217,10 @@ namespace AuthenticationClient.ViewModels
                                 // Perform unblock
                                 foreach (PukEntry pukEntry in pukInfo.PukEntries)
                                 {
-                                    if (pukEntry.Type != CardMgmt.Models.UnblockType.PUK)
+                                    if (pukEntry.Type != CardMgmt.Models.UnblockType.Puk)
                                         throw new CardMgmtServiceException(String.Format("Unsupported unblock type ({0}) received from card management system. Only PUK is supported", pukEntry.Type));
 
-                                    if (pukEntry.PinType == Tokens.Models.PinType.AUTH)
+                                    if (pukEntry.PinType == Tokens.Models.PinType.PIN1)
                                     {
                                         puk2 = pukEntry;
                                     }
@@ -278,7 +279,7 @@ namespace AuthenticationClient.ViewModels
                                 if (regCerts.Count > 0)
                                 {
                                     // Need to login to do registration process
-                                    string loginError = Login(userToken, PinType.AUTH, newPin1);
+                                    string loginError = Login(userToken, PinType.PIN1, newPin1);
                                     if (loginError == null)
                                     {
                                         bool regAll = true;
@@ -292,13 +293,13 @@ namespace AuthenticationClient.ViewModels
                                         {
                                             Log.Info("Card activated successfully: {0}", userTokenInfo.TokenSerialNumber);
                                             CardMgmt.Models.TokenInfo tokenInfo = MessageProcessor.GetTokenInfo(userToken);
-                                            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_ActivatedTitle, Message = Properties.Resources.Activate_CardActivated, Type = NotificationType.INFO } });
-                                            CardMgmtManager.Instance.SendEvent(MessageNameType.IDENTITY_CARD_ACTIVATED, tokenInfo);
+                                            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_ActivatedTitle, Message = Properties.Resources.Activate_CardActivated, Type = NotificationType.Information } });
+                                            CardMgmtManager.Instance.SendEvent(MessageNameType.CardActivatedEvent, tokenInfo);
                                         }
                                         else
                                         {
-                                            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_RegistrationFailedTitle, Message = Properties.Resources.Activate_RegistrationFailed, Type = NotificationType.WARNING } });
-                                            CardMgmtManager.Instance.SendEvent(MessageNameType.ERROR_OCCURRED, new ErrorInfo() { Name = ErrorNameType.CERT_REGISTRATION_FAILED_ERROR, Message = "Failed to register card during activation" });
+                                            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_RegistrationFailedTitle, Message = Properties.Resources.Activate_RegistrationFailed, Type = NotificationType.Warning } });
+                                            CardMgmtManager.Instance.SendEvent(MessageNameType.ErrorEvent, new ErrorInfo() { Name = ErrorNameType.CardRegistrationFailed, Message = "Failed to register card during activation" });
                                         }
                                     }
                                     else
@@ -311,8 +312,8 @@ namespace AuthenticationClient.ViewModels
                                 {
                                     Log.Info("Card activated successfully: {0}", userTokenInfo.TokenSerialNumber);
                                     CardMgmt.Models.TokenInfo tokenInfo = MessageProcessor.GetTokenInfo(userToken);
-                                    WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_ActivatedTitle, Message = Properties.Resources.Activate_CardActivated, Type = NotificationType.INFO } });
-                                    CardMgmtManager.Instance.SendEvent(MessageNameType.IDENTITY_CARD_ACTIVATED, tokenInfo);
+                                    WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_ActivatedTitle, Message = Properties.Resources.Activate_CardActivated, Type = NotificationType.Information } });
+                                    CardMgmtManager.Instance.SendEvent(MessageNameType.CardActivatedEvent, tokenInfo);
                                 }
                             }
                             else
@@ -324,8 +325,8 @@ namespace AuthenticationClient.ViewModels
                     catch (Exception e)
                     {
                         Log.Error("Error while activating card: {0}", e.Message, e);
-                        WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.General_ErrorOccurred, Message = Properties.Resources.Unblock_Error, Type = NotificationType.ERROR } });
-                        CardMgmtManager.Instance.SendEvent(MessageNameType.ERROR_OCCURRED, new ErrorInfo() { Name = ErrorNameType.CARD_ACTIVATION_ERROR, Message = "Error occurred while activating card", DetailedMessage = e.Message });
+                        WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.General_ErrorOccurred, Message = Properties.Resources.Unblock_Error, Type = NotificationType.Error } });
+                        CardMgmtManager.Instance.SendEvent(MessageNameType.ErrorEvent, new ErrorInfo() { Name = ErrorNameType.CardActivationFailed, Message = "Error occurred while activating card", DetailedMessage = e.Message });
                     }
                     finally
                     {
@@ -354,7 +355,7 @@ namespace AuthenticationClient.ViewModels
         private void ExecuteShowActivateHelpCommand()
         {
             // Trigger global help event
-            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_Title, Message = Properties.Resources.Activate_Help, Type = NotificationType.INFO } });
+            WeakReferenceMessenger.Default.Send(new DisplayNotificationRequest() { Message = new NotificationMessage() { Title = Properties.Resources.Activate_Title, Message = Properties.Resources.Activate_Help, Type = NotificationType.Information } });
         }
     }
 }

@@ -1,7 +1,6 @@
 using AuthenticationClient.Utils;
 using AuthenticationClient.ViewModels.Commands;
 using Common.Models;
-using Common.NetFX.Utils;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -1,12 +1,7 @@
 using AuthenticationClient.Utils;
-using AuthenticationClient.Utils.Mail;
 using AuthenticationClient.ViewModels.Commands;
-using Common.Constants;
 using Common.Models;
 using Common.Models.Messages.Internal;
-using Common.Models.OperationResults;
-using Common.NetFX;
-using Common.Payloads;
 using Common.Utils;
 using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json;

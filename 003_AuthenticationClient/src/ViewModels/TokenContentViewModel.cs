@@ -11,7 +11,6 @@ using AuthenticationClient.ViewModels.Commands;
 using AuthenticationClient.Views;
 using Common.Models.Messages.Internal;
 
-using Common.NetFX.Utils;
 using Common.Utils;
 using CommunityToolkit.Mvvm.Messaging;
 using Tokens.Models;

@@ -7,10 +7,6 @@ using AuthenticationClient.Utils;
 using AuthenticationClient.ViewModels.Commands;
 using Common.Models;
 using Common.Models.Messages.Internal;
-using Common.Models.OperationResults;
-using Common.NetFX;
-using Common.Payloads;
-using Common.Payloads.Responses;
 using Common.Utils;
 
 using Net.Pkcs11Interop.Common;

@@ -3,6 +3,7 @@ using System.Security;
 using System.Security.Policy;
 using System.Windows.Controls;
 using System.Windows.Input;
+using AuthenticationClient.ViewModels.Commands;
 using Common.Models;
 using Common.Utils;
 using NLog;
@@ -126,7 +127,7 @@ namespace AuthenticationClient.ViewModels
                         try
                         {
                             token.UnblockPIN(Tokens.Models.PinType.PIN1, finalPasswordSecure, password);
-                            MainViewModel.DisplayNotification(Properties.Resources.UnblockPin_UnblockedTitle, Properties.Resources.UnblockPin_Pin1Unblocked, NotificationType.Info, false);
+                            MainViewModel.DisplayNotification(Properties.Resources.UnblockPin_UnblockedTitle, Properties.Resources.UnblockPin_Pin1Unblocked, NotificationType.Information, false);
                             unblockPinComplete.Invoke();
                             return;
                         }
@@ -156,7 +157,7 @@ namespace AuthenticationClient.ViewModels
                                 case Net.Pkcs11Interop.Common.CKR.CKR_PIN_LOCKED:
                                     {
                                         ExecuteClearErrorsCommand();
-                                        MainViewModel.DisplayNotification(Properties.Resources.Unblock_PukLocked_Title, Properties.Resources.Unblock_PukLocked_Message, NotificationType.Info, false);
+                                        MainViewModel.DisplayNotification(Properties.Resources.Unblock_PukLocked_Title, Properties.Resources.Unblock_PukLocked_Message, NotificationType.Information, false);
                                         break;
                                     }
                                 case Net.Pkcs11Interop.Common.CKR.CKR_PIN_LEN_RANGE:

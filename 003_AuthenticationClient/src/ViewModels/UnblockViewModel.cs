@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using AuthenticationClient.Properties;
 using AuthenticationClient.Services;
+using AuthenticationClient.ViewModels.Commands;
 using CardMgmt;
 using CardMgmt.Models;
 using CardMgmt.Models.Exceptions;
@@ -16,7 +17,6 @@ using CardMgmt.Models.Messages.Internal;
 using CardMgmt.Processors;
 using Common.Models;
 using Common.Models.Messages.Internal;
-using Common.Processors;
 using Common.Services;
 using Common.Utils;
 using CommunityToolkit.Mvvm.Messaging;
@@ -231,7 +231,7 @@ namespace AuthenticationClient.ViewModels
                         Message = new NotificationMessage() { Title = Resources.Unblock_UnblockedTitle, Message = Resources.Unblock_AlreadyUnblocked, Type = Common.Models.NotificationType.Information }
                     });
                     var tokenInfo = MessageProcessor.GetTokenInfo(blockedToken);
-                    CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.UnblockSucceeded, tokenInfo);
+                    CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.CardUnblockedEvent, tokenInfo);
                     unblockComplete();
                 }
             }
@@ -242,7 +242,7 @@ namespace AuthenticationClient.ViewModels
                 {
                     Message = new NotificationMessage() { Title = Resources.General_ErrorOccurred, Message = Resources.Unblock_Error, Type = Common.Models.NotificationType.Error }
                 });
-                CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.UnblockFailed, new ErrorInfo() { Name = ErrorNameType.UnknownError, Message = "Unable to get active token prior to unblock operation" });
+                CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.CardUnblockFailedEvent, new ErrorInfo() { Name = ErrorNameType.CardUnblockFailed, Message = "Unable to get active token prior to unblock operation" });
                 unblockComplete();
             }
         }
@@ -361,12 +361,12 @@ namespace AuthenticationClient.ViewModels
                             List<FetchPukEntry> pukEntries = new List<FetchPukEntry>();
                             if (ShowUnblockPin1)
                             {
-                                pukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN1, Type = UnblockType.PUK });
+                                pukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN1, Type = UnblockType.Puk });
                             }
 
                             if (ShowUnblockPin2)
                             {
-                                pukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN2, Type = UnblockType.PUK });
+                                pukEntries.Add(new FetchPukEntry() { PinType = PinType.PIN2, Type = UnblockType.Puk });
                             }
 
                             // Fetch the PUK values for the blocked token
@@ -386,7 +386,7 @@ namespace AuthenticationClient.ViewModels
                                 // Perform unblock
                                 foreach (PukEntry entry in pukInfo.PukEntries)
                                 {
-                                    if (entry.Type != UnblockType.PUK)
+                                    if (entry.Type != UnblockType.Puk)
                                     {
                                         throw new CardMgmtServiceException(String.Format("Unsupported unblock type ({0}) received from card management system. Only PUK is supported", entry.Type));
                                     }
@@ -419,7 +419,7 @@ namespace AuthenticationClient.ViewModels
 
                                 Log.Info("Card unblocked successfully: " + (blockedTokenInfo != null ? blockedTokenInfo.TokenSerialNumber : String.Empty));
                                 var tokenInfo = MessageProcessor.GetTokenInfo(blockedToken);
-                                CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.UnblockSucceeded, tokenInfo);
+                                CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.CardUnblockedEvent, tokenInfo);
                             }
                             else
                             {
@@ -435,7 +435,7 @@ namespace AuthenticationClient.ViewModels
                             Message = new NotificationMessage() { Title = Resources.General_ErrorOccurred, Message = Resources.Unblock_Error, Type = Common.Models.NotificationType.Error }
                         });
 
-                        CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.UnblockFailed, new ErrorInfo() { Name = ErrorNameType.UnknownError, Message = "Error occurred while unblocking card", DetailedMessage = ex.Message});
+                        CardMgmtManager.Instance.SendEvent(CardMgmt.Models.MessageNameType.CardUnblockFailedEvent, new ErrorInfo() { Name = ErrorNameType.CardUnblockFailed, Message = "Error occurred while unblocking card", DetailedMessage = ex.Message});
                     }
                     finally
                     {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Common.Interfaces;
 using Common.Models.Messages.Internal;
 using CommunityToolkit.Mvvm.Messaging;
 using NLog;

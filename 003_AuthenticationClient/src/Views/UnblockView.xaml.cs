@@ -1,4 +1,3 @@
-using Common.Interfaces;
 using NLog;
 using System;
 using System.Windows;
