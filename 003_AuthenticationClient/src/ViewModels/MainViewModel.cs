@@ -180,7 +180,7 @@ namespace AuthenticationClient.ViewModels
             DisplayNotification(title, message, NotificationType.Error, showWindow);
             if (showBalloonTip)
             {
-                NotificationIcon.Instance.Icon.ShowBalloonTip(10000, title, message, System.Windows.Forms.ToolTipIcon.Error);
+                Application.Current?.Dispatcher.Invoke(() => NotificationIcon.Instance.Icon.ShowBalloonTip(10000, title, message, System.Windows.Forms.ToolTipIcon.Error));
             }
         }
 
