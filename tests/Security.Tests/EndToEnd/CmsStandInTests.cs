@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using CardMgmt;
+using CardMgmt.Models;
+using CardMgmt.Models.Exceptions;
+using CardMgmt.Models.Messages.Internal;
+using Common.Models;
+using Common.Models.Messages.Internal;
+using Common.Utils;
+using CommunityToolkit.Mvvm.Messaging;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
+using Newtonsoft.Json;
+using Tokens;
+using Tokens.Implementations;
+using Tokens.Models.Messages.Internal;
+using Xunit;
+using PinType = Tokens.Models.PinType;
+
+namespace Security.Tests.EndToEnd
+{
+    /// <summary>
+    /// CardMgmtManager connected over a real WebSocket to the card management service stand-in
+    /// (stubs/CmsServer, started here); the test answers the UI's messages as the desktop program does.
+    /// </summary>
+    public class CmsStandInTests : IDisposable
+    {
+        private static readonly Lazy<SoftHsmCard> cmsCard = new Lazy<SoftHsmCard>(() => SoftHsmCard.Make("Cms Card"));
+        private readonly SoftHsmCard card = cmsCard.Value;
+        private readonly Process server;
+        private readonly BlockingCollection<string> output = new BlockingCollection<string>();
+        private readonly BlockingCollection<object> ui = new BlockingCollection<object>();
+        private readonly BlockingCollection<CardMgmtServiceException> errors = new BlockingCollection<CardMgmtServiceException>();
+        private readonly ICardMgmtManager manager = CardMgmtManager.Instance;
+        private readonly X509Certificate2 certificate;
+
+        public CmsStandInTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CmsServer.exe");
+            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} card_admin \"{SoftHsmCard.PukFile}\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            });
+            server.OutputDataReceived += (s, e) => { if (e.Data != null) output.Add(e.Data); };
+            server.BeginOutputReadLine();
+
+            IToken token = card.Token;
+            certificate = token.GetCertificates(PinType.PIN1).First();
+            var messenger = WeakReferenceMessenger.Default;
+            messenger.Register<GetActiveTokenRequest>(this, (r, m) => m.Reply(new Tokens.Models.TokenInfo(card.Token)));
+            messenger.Register<GetClientConfigurationRequest>(this, (r, m) => m.Reply(new ClientConfiguration()));
+            messenger.Register<PerformRefreshTokensRequest>(this, (r, m) => { TokenManager.Instance.RefreshTokens(); m.Reply(true); });
+            messenger.Register<PerformTokenLoginRequest>(this, (r, m) => { Login(m.Token, m.PinType, SoftHsmCard.Pin1); m.SuccessCallback(); });
+            messenger.Register<PerformUnblockRequest>(this, (r, m) => ui.Add(m));
+            manager.Initialize(null, () => new AuthenticationInfo { Certificate = certificate, TokenId = card.SerialNumber, ReaderId = "" }, errors.Add);
+        }
+
+        public void Dispose()
+        {
+            manager.Disconnect();
+            TokenManager.Instance.TokensChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), manager, "TokensChanged");
+            WeakReferenceMessenger.Default.UnregisterAll(manager);
+            WeakReferenceMessenger.Default.UnregisterAll(this);
+            server.StandardInput.Close();
+            if (!server.WaitForExit(10000)) { server.Kill(); }
+        }
+
+        private static void Login(IToken token, PinType pinType, string pin)
+        {
+            try { token.Login(pinType, StringUtils.ToSecureString(pin)); }
+            catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_ALREADY_LOGGED_IN) { }
+        }
+
+        /// <summary>The next line of the stand-in's output that starts with the prefix and holds the text.</summary>
+        private string Expect(string prefix, string text = "")
+        {
+            var deadline = DateTime.Now.AddSeconds(60);
+            var skipped = new StringBuilder();
+            while (output.TryTake(out string line, (int)Math.Max(0, (deadline - DateTime.Now).TotalMilliseconds)))
+            {
+                if (line.StartsWith(prefix) && line.Contains(text)) { return line; }
+                skipped.AppendLine(line);
+            }
+            throw new Xunit.Sdk.XunitException($"the stand-in printed no {prefix} {text}, but:\n{skipped}");
+        }
+
+        private (string url, string challenge) LaunchUrl()
+        {
+            var query = new Uri(Expect("siths://cardmgmt")).Query.TrimStart('?').Split('&').Select(p => p.Split('='))
+                .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
+            return (query["url"], query["challenge"]);
+        }
+
+        private byte[] SignWithCard(string challenge)
+        {
+            IToken token = card.Token;
+            Login(token, PinType.PIN1, SoftHsmCard.Pin1);
+            using (IMechanism mechanism = token.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS))
+            {
+                return token.Sign(PinType.PIN1, certificate, Encoding.UTF8.GetBytes(challenge), mechanism);
+            }
+        }
+
+        [Fact]
+        public void ConnectsAndAnswersTheServiceOverTheWebSocket()
+        {
+            var (url, challenge) = LaunchUrl();
+            manager.Connect(url, challenge, SignWithCard(challenge), certificate);
+            Expect("CONNECT verified", "card_admin");
+            Expect("RESPONSE", "ConnectionVerifiedResp");
+
+            server.StandardInput.WriteLine($"GetTokenReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
+            Assert.Contains($"\"tokenId\":\"{card.SerialNumber}\"", Expect("RESPONSE", "GetTokenResp"));
+
+            // A blocked PIN2 is unblocked with the PUK that the service finds for the card.
+            for (int i = 0; i < 3; i++)
+            {
+                try { card.Token.Login(PinType.PIN2, StringUtils.ToSecureString("0000")); } catch (Pkcs11Exception) { }
+            }
+            Assert.True(card.Token.IsPinBlocked(PinType.PIN2));
+            server.StandardInput.WriteLine($"InitUnblockPinReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
+            Expect("RESPONSE", "InitUnblockPINResp");
+            Assert.True(ui.TryTake(out object request, 60000), "the UI got no PerformUnblockRequest");
+            var unblock = Assert.IsType<PerformUnblockRequest>(request);
+            Assert.True(CmsUtils.PrepareDelayDecryptCmsData(unblock.EncryptedPukInfoCms, out byte[] algorithm, out byte[] key, out byte[] attributes));
+            byte[] contentKey;
+            using (IMechanism mechanism = card.Token.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
+            {
+                contentKey = card.Token.Decrypt(PinType.PIN1, manager.GetConnectionInfo().Certificate, key, mechanism);
+            }
+            byte[] pukInfoMessage = CmsUtils.GetCmsDataContent(CmsUtils.PerformDelayDecryptCmsData(algorithm, contentKey, attributes));
+            PukInfo pukInfo = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(pukInfoMessage)).GetBody<PukInfo>();
+            Assert.Equal(card.SerialNumber, pukInfo.TokenId);
+            Assert.Equal(SoftHsmCard.Puk2, Assert.Single(pukInfo.PukEntries, e => e.PinType == PinType.PIN2).Value);
+
+            // A card that comes is told to the service.
+            SoftHsmCard.Make();
+            Expect("EVENT", "TOKEN_INSERTED");
+
+            manager.Disconnect();
+            Expect("EVENT", "CLIENT_CLOSED");
+        }
+
+        [Fact]
+        public void RefusesAWrongSignature()
+        {
+            var (url, challenge) = LaunchUrl();
+            manager.Connect(url, challenge, SignWithCard(challenge + "x"), certificate);
+            Expect("CONNECT refused");
+            Assert.True(errors.TryTake(out var error, 30000), "the error handler was not called");
+            Assert.False(manager.IsConnected());
+        }
+    }
+}
