@@ -8,9 +8,17 @@
  *   InitUnblockPinResp / InitActivateTokenResp with the PUKs of the PUK file (written by
  *   stubs/make-card.sh) in an EnvelopedData of a SignedData, and GenCsrResp with a certificate it
  *   issues with its own CA key.
+ * - the CMS's REST call for self-service unblock: POST /cms/unblock with the unblock token that it
+ *   printed at start as bearer token and a FetchPukInfo gives the PukInfo from the PUK file.
+ * - the authentication service (REST, base URL http://127.0.0.1:<port>/auth/): POST start
+ *   {credentialIds} gives a fresh challenge, or 404 with the ids it has not registered; POST register
+ *   {certificate, signature} registers the certificate's credential id when the signature over the
+ *   certificate verifies with its key; POST finish {credentialId, challenge, signature} verifies the
+ *   signature over a challenge it issued with the registered certificate. The credential ids given
+ *   after the PUK file are refused (403).
  * Everything is computed from what it receives; nothing is canned.
  *
- * Usage: mono CmsServer.exe <port> <self_service|card_admin> <puk file>
+ * Usage: mono CmsServer.exe <port> <self_service|card_admin> <puk file> [refused credential id ...]
  */
 using System;
 using System.Collections.Concurrent;
@@ -55,10 +63,27 @@ namespace CmsServer
 
             var service = new CardManagementService(JsonConvert.DeserializeObject<ConnectionModeType>($"\"{args[1]}\""), args[2]);
             var server = new HttpServer(IPAddress.Loopback, int.Parse(args[0]));
+            var authentication = new AuthenticationService(args.Skip(3));
             server.AddWebSocketService("/websocket", () => new StompSession(service));
+            server.OnPost += (sender, e) =>
+            {
+                string body = new StreamReader(e.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var (status, answer) = e.Request.Url.AbsolutePath == "/cms/unblock"
+                    ? service.Unblock(e.Request.Headers["Authorization"], body)
+                    : authentication.Handle(e.Request.Url.AbsolutePath, JObject.Parse(body));
+                Print($"POST {e.Request.Url.AbsolutePath} {(int)status}");
+                byte[] content = Encoding.UTF8.GetBytes(answer != null ? JsonConvert.SerializeObject(answer) : "{}");
+                e.Response.StatusCode = (int)status;
+                e.Response.ContentType = "application/json";
+                e.Response.ContentLength64 = content.Length;
+                e.Response.OutputStream.Write(content, 0, content.Length);
+                e.Response.Close();
+            };
             server.Start();
 
             Print($"siths://cardmgmt?url={Uri.EscapeDataString($"ws://127.0.0.1:{server.Port}/websocket")}&challenge={Uri.EscapeDataString(service.Challenge)}");
+            Print($"siths://unblock?token={Uri.EscapeDataString(service.UnblockToken)}");
+            Print($"authentication service: http://127.0.0.1:{server.Port}/auth/, card management service: http://127.0.0.1:{server.Port}/cms/");
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -86,6 +111,16 @@ namespace CmsServer
         private static MessageNameType ParseName(string name)
         {
             return Enum.TryParse(name, out MessageNameType parsed) ? parsed : JsonConvert.DeserializeObject<MessageNameType>($"\"{name}\"");
+        }
+
+        public static string NewRandom()
+        {
+            byte[] random = new byte[16];
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(random);
+            }
+            return HexUtils.ToHexString(random);
         }
 
         public static void Print(string text)
@@ -117,15 +152,26 @@ namespace CmsServer
             this.mode = mode;
             this.pukFile = pukFile;
             caCertificate = CertUtils.GenerateSelfSignedCertificate(new X509Name("CN=Card Management Service"), caKeyPair);
-            byte[] random = new byte[16];
-            using (var rng = RandomNumberGenerator.Create())
-            {
-                rng.GetBytes(random);
-            }
-            Challenge = HexUtils.ToHexString(random);
+            Challenge = Program.NewRandom();
+            UnblockToken = Program.NewRandom();
         }
 
         public string Challenge { get; }
+
+        public string UnblockToken { get; }
+
+        /// <summary>
+        /// Self-service unblock: the PUKs of a FetchPukInfo, for the unblock token that was printed at start.
+        /// </summary>
+        public (HttpStatusCode, object) Unblock(string authorization, string body)
+        {
+            if (authorization != $"Bearer {UnblockToken}")
+            {
+                return (HttpStatusCode.Unauthorized, null);
+            }
+            PukInfo pukInfo = LookUpPuks(pukFile, JsonConvert.DeserializeObject<FetchPukInfo>(body));
+            return pukInfo != null ? (HttpStatusCode.OK, pukInfo) : (HttpStatusCode.NotFound, (object)null);
+        }
 
         public void SendRequest(MessageNameType name, JToken body)
         {
@@ -256,6 +302,67 @@ namespace CmsServer
             CertificationRequestInfo info = csr.GetCertificationRequestInfo();
             BcX509Certificate issued = CertUtils.GenerateSignedCertificate(info.Subject, csr.GetPublicKey(), caCertificate.SubjectDN, caKeyPair.Private);
             Send(MessageUtils.CreateDownloadCertReq(request.GetBody<GenCsrReq>().TokenId, genCsrResp.KeyId, issued.GetEncoded()));
+        }
+    }
+
+    /// <summary>
+    /// The authentication service: registered certificates by credential id, and the challenges it issued.
+    /// </summary>
+    public class AuthenticationService
+    {
+        private readonly HashSet<string> refused;
+        private readonly ConcurrentDictionary<string, X509Certificate2> registered = new ConcurrentDictionary<string, X509Certificate2>();
+        private readonly ConcurrentDictionary<string, bool> challenges = new ConcurrentDictionary<string, bool>();
+
+        public AuthenticationService(IEnumerable<string> refusedCredentialIds)
+        {
+            refused = new HashSet<string>(refusedCredentialIds);
+        }
+
+        public (HttpStatusCode, object) Handle(string path, JObject request)
+        {
+            switch (path)
+            {
+                case "/auth/start":
+                    var credentialIds = request["credentialIds"]?.ToObject<List<string>>() ?? new List<string>();
+                    if (credentialIds.Any(refused.Contains))
+                    {
+                        return (HttpStatusCode.Forbidden, null);
+                    }
+                    var unregistered = credentialIds.Where(id => !registered.ContainsKey(id)).ToList();
+                    if (credentialIds.Count == 0 || unregistered.Count > 0)
+                    {
+                        return (HttpStatusCode.NotFound, new { unregisteredCredentialIds = unregistered });
+                    }
+                    string challenge = Program.NewRandom();
+                    challenges[challenge] = true;
+                    return (HttpStatusCode.OK, new { challenge });
+                case "/auth/register":
+                    var certificate = new X509Certificate2(request.Value<byte[]>("certificate"));
+                    string credentialId = CertUtils.GetCredentialId(certificate);
+                    if (refused.Contains(credentialId))
+                    {
+                        return (HttpStatusCode.Forbidden, null);
+                    }
+                    if (!CertUtils.VerifySignature(certificate.RawData, request.Value<byte[]>("signature"), certificate))
+                    {
+                        return (HttpStatusCode.BadRequest, null);
+                    }
+                    registered[credentialId] = certificate;
+                    return (HttpStatusCode.OK, new { credentialId });
+                case "/auth/finish":
+                    credentialId = request.Value<string>("credentialId");
+                    string signed = request.Value<string>("challenge");
+                    if (refused.Contains(credentialId ?? string.Empty))
+                    {
+                        return (HttpStatusCode.Forbidden, null);
+                    }
+                    bool verified = registered.TryGetValue(credentialId ?? string.Empty, out certificate) && challenges.TryRemove(signed ?? string.Empty, out _)
+                        && CertUtils.VerifySignature(Encoding.UTF8.GetBytes(signed), request.Value<byte[]>("signature"), certificate);
+                    return (verified ? HttpStatusCode.OK : HttpStatusCode.BadRequest, null);
+                default:
+                    return (HttpStatusCode.NotFound, null);
+            }
         }
     }
 
