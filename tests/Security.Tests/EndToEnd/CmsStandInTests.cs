@@ -70,6 +70,7 @@ namespace Security.Tests.EndToEnd
         {
             manager.Disconnect();
             TokenManager.Instance.TokensChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), manager, "TokensChanged");
+            WeakReferenceMessenger.Default.UnregisterAll(typeof(CardMgmtManager).GetField("messageProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager));
             WeakReferenceMessenger.Default.UnregisterAll(manager);
             WeakReferenceMessenger.Default.UnregisterAll(this);
             server.StandardInput.Close();
