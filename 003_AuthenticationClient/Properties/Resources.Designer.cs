@@ -41,6 +41,7 @@ namespace AuthenticationClient.Properties
         public static string Authentication_PinLocked => ResourceManager.GetString("Authentication_PinLocked", Culture);
         public static string Authentication_WrongPin => ResourceManager.GetString("Authentication_WrongPin", Culture);
         public static string Authentication_WrongPinFinalTry => ResourceManager.GetString("Authentication_WrongPinFinalTry", Culture);
+        public static string CardMgmt_LoginMessage => ResourceManager.GetString("CardMgmt_LoginMessage", Culture);
         public static string ChangePin2_HelpMinAndMaxLength => ResourceManager.GetString("ChangePin2_HelpMinAndMaxLength", Culture);
         public static string ChangePin2_HelpMinLength => ResourceManager.GetString("ChangePin2_HelpMinLength", Culture);
         public static string ChangePin_HelpMinAndMaxLength => ResourceManager.GetString("ChangePin_HelpMinAndMaxLength", Culture);
@@ -53,8 +54,10 @@ namespace AuthenticationClient.Properties
         public static string General_Debugging => ResourceManager.GetString("General_Debugging", Culture);
         public static string General_ErrorOccurred => ResourceManager.GetString("General_ErrorOccurred", Culture);
         public static string General_Exit => ResourceManager.GetString("General_Exit", Culture);
+        public static string General_InvalidLaunchUrl => ResourceManager.GetString("General_InvalidLaunchUrl", Culture);
         public static string General_Issuer => ResourceManager.GetString("General_Issuer", Culture);
         public static string General_Name => ResourceManager.GetString("General_Name", Culture);
+        public static string General_NoToken => ResourceManager.GetString("General_NoToken", Culture);
         public static string General_Open => ResourceManager.GetString("General_Open", Culture);
         public static string General_PerformAuthentication => ResourceManager.GetString("General_PerformAuthentication", Culture);
         public static string General_PerformSignature => ResourceManager.GetString("General_PerformSignature", Culture);

@@ -26,6 +26,12 @@ namespace AuthenticationClient
         protected override void OnStartup(StartupEventArgs e)
         {
             Log.Debug("Running applicationOnStartup");
+            // The start-hidden flag makes the main window without showing it, leaving the tray icon.
+            if (ApplicationManager.InitialArguments != null && Array.IndexOf(ApplicationManager.InitialArguments, Common.Models.Constants.StartFlagHide) >= 0)
+            {
+                StartupUri = null;
+                MainWindow = new MainWindow();
+            }
 
             base.OnStartup(e);
         }

@@ -338,13 +338,13 @@ namespace CmsServer
                     challenges[challenge] = true;
                     return (HttpStatusCode.OK, new { challenge });
                 case "/auth/register":
-                    var certificate = new X509Certificate2(request.Value<byte[]>("certificate"));
+                    var certificate = new X509Certificate2(request["certificate"].ToObject<byte[]>());
                     string credentialId = CertUtils.GetCredentialId(certificate);
                     if (refused.Contains(credentialId))
                     {
                         return (HttpStatusCode.Forbidden, null);
                     }
-                    if (!CertUtils.VerifySignature(certificate.RawData, request.Value<byte[]>("signature"), certificate))
+                    if (!CertUtils.VerifySignature(certificate.RawData, request["signature"]?.ToObject<byte[]>(), certificate))
                     {
                         return (HttpStatusCode.BadRequest, null);
                     }
@@ -358,7 +358,7 @@ namespace CmsServer
                         return (HttpStatusCode.Forbidden, null);
                     }
                     bool verified = registered.TryGetValue(credentialId ?? string.Empty, out certificate) && challenges.TryRemove(signed ?? string.Empty, out _)
-                        && CertUtils.VerifySignature(Encoding.UTF8.GetBytes(signed), request.Value<byte[]>("signature"), certificate);
+                        && CertUtils.VerifySignature(Encoding.UTF8.GetBytes(signed), request["signature"]?.ToObject<byte[]>(), certificate);
                     return (verified ? HttpStatusCode.OK : HttpStatusCode.BadRequest, null);
                 default:
                     return (HttpStatusCode.NotFound, null);

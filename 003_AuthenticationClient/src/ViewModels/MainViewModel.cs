@@ -5,6 +5,9 @@
  * and the local settings. After a refresh it shows Loading while reading, NoToken without a card,
  * Registration while the authentication service does not know the card's certificates, and Ready
  * otherwise. It also hands the tray icon its window, links and configuration switch.
+ * At start it initializes the token layer (a change of readers or cards refreshes), card management
+ * when the settings enable it, answers the libraries' requests to the UI (those that need no screen
+ * through TokenService), and acts on the launch arguments of this start and of later ones.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +23,10 @@ using AuthenticationClient.Services;
 using AuthenticationClient.Utils;
 using AuthenticationClient.ViewModels.Commands;
 using AuthenticationClient.Views;
+using CardMgmt.Models.Messages.Internal;
 using Common.Models;
+using Common.Models.Messages.Internal;
+using CommunityToolkit.Mvvm.Messaging;
 using NLog;
 using Tokens;
 using Tokens.Models;
@@ -31,9 +37,7 @@ namespace AuthenticationClient.ViewModels
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-        private readonly object tokensLock = new object();
-        private List<TokenInfo> tokens = new List<TokenInfo>();
-        private string activeTokenId;
+        private readonly TokenService tokenService = new TokenService();
         private List<AuthenticationServiceRegistrationInfo> pendingRegistrations = new List<AuthenticationServiceRegistrationInfo>();
         private List<CredentialInfo> credentials = new List<CredentialInfo>();
         private BaseViewModel currentViewModel;
@@ -64,8 +68,17 @@ namespace AuthenticationClient.ViewModels
             SetNotificationIconLinks();
             NotificationIcon.Instance.Icon.Visible = true;
 
+            ApplicationManager.ClientConfiguration = ClientConfiguration;
+            RegisterRequests();
+            ApplicationManager.AddExecuteHandler(HandleArguments);
+
             CurrentViewModel = new LoadingViewModel(this);
-            Task.Run(RefreshTokens);
+            Task.Run(() =>
+            {
+                Initialize();
+                RefreshTokens();
+                Application.Current?.Dispatcher.Invoke(() => HandleArguments(ApplicationManager.InitialArguments));
+            });
         }
 
         public ICommand MenuViewCommand { get; }
@@ -80,7 +93,7 @@ namespace AuthenticationClient.ViewModels
         /// <summary>
         /// The PIN rules in force.
         /// </summary>
-        public ClientConfiguration ClientConfiguration { get; set; } = new ClientConfiguration();
+        public ClientConfiguration ClientConfiguration => tokenService.ClientConfiguration;
 
         public BaseViewModel CurrentViewModel
         {
@@ -124,22 +137,13 @@ namespace AuthenticationClient.ViewModels
         /// <param name="refresh">True to read the cards from the token layer first.</param>
         public TokenInfo GetActiveToken(bool refresh)
         {
-            lock (tokensLock)
-            {
-                if (refresh)
-                {
-                    tokens = ReadTokens();
-                }
-                TokenInfo activeToken = tokens.Find(token => token.TokenSerialNumber == activeTokenId) ?? tokens.FirstOrDefault();
-                activeTokenId = activeToken?.TokenSerialNumber;
-                return activeToken;
-            }
+            return tokenService.GetActiveToken(refresh);
         }
 
         public void ChangeActiveToken(string tokenId)
         {
             Log.Debug("Changing active token to {0}", tokenId);
-            activeTokenId = tokenId;
+            tokenService.ActiveTokenId = tokenId;
             Task.Run(RefreshTokens);
         }
 
@@ -184,6 +188,141 @@ namespace AuthenticationClient.ViewModels
             }
         }
 
+        /// <summary>
+        /// Initializes the token layer with the PKCS#11 library of the settings, then card management when
+        /// the settings enable it.
+        /// </summary>
+        private void Initialize()
+        {
+            ILocalConfiguration settings = ApplicationManager.LocalSettings;
+            try
+            {
+                TokenManager.Instance.Initialize(settings.Pkcs11Library);
+                TokenManager.Instance.TokensChanged += (sender, args) => Task.Run(RefreshTokens);
+            }
+            catch (Exception e)
+            {
+                DisplayCriticalError(Resources.General_ErrorOccurred, $"{settings.Pkcs11Library}: {e.Message}", true, true);
+            }
+            if (settings.EnableCardMgmt)
+            {
+                tokenService.InitializeCardMgmt(settings, error => DisplayNotification(Resources.General_ErrorOccurred, error.Message, NotificationType.Error));
+            }
+        }
+
+        /// <summary>
+        /// Answers the requests that the libraries send to the UI.
+        /// </summary>
+        private void RegisterRequests()
+        {
+            tokenService.RegisterRequests(this, () => Task.Run(RefreshTokens));
+            var messenger = WeakReferenceMessenger.Default;
+            messenger.Register<PerformTokenLoginRequest>(this, (r, m) => ShowTokenLogin(m));
+            messenger.Register<PerformUnblockRequest>(this, (r, m) => ShowUntilComplete(complete => new UnblockViewModel(GetActiveToken(false)?.Token, m, ShowLoading, complete),
+                () => messenger.Send(new PerformUnblockResponse() { Request = m.Request, TokenId = tokenService.GetUnblockedTokenId(m.TokenId) })));
+            messenger.Register<PerformActivateTokenRequest>(this, (r, m) => ShowUntilComplete(complete => new ActivateViewModel(GetActiveToken(false)?.Token, m, ShowLoading, complete),
+                () => messenger.Send(new PerformActivateTokenResponse() { Request = m.Request, TokenId = tokenService.GetUnblockedTokenId(m.TokenId) })));
+            messenger.Register<DisplayNotificationRequest>(this, (r, m) => DisplayNotification(m.Message.Title, m.Message.Message, m.Message.Type));
+        }
+
+        /// <summary>
+        /// Acts on launch arguments: a siths launch URL opens its screen or connects to the card management
+        /// service (the start-hidden flag is read at start).
+        /// </summary>
+        private void HandleArguments(string[] args)
+        {
+            if (args == null || args.Length != 1 || args[0] == Constants.StartFlagHide)
+            {
+                return;
+            }
+            Log.Debug("Handling launch argument {0}", args[0]);
+            SithsUrl url;
+            try
+            {
+                url = new SithsUrl(args[0]);
+            }
+            catch (FormatException e)
+            {
+                Log.Error(e.Message);
+                DisplayNotification(Resources.General_ErrorOccurred, string.Format(Resources.General_InvalidLaunchUrl, args[0]), NotificationType.Error);
+                return;
+            }
+            TokenInfo activeToken = GetActiveToken(true);
+            if (activeToken == null)
+            {
+                DisplayNotification(Resources.General_ErrorOccurred, Resources.General_NoToken, NotificationType.Error);
+                return;
+            }
+
+            Action<NotificationMessage> failed = message =>
+            {
+                ShowStartView();
+                DisplayNotification(message.Title, message.Message, message.Type);
+            };
+            switch (url.Action)
+            {
+                case SithsUrl.CardMgmtAction when ApplicationManager.LocalSettings.EnableCardMgmt:
+                    tokenService.ConnectCardMgmt(url, error => DisplayNotification(Resources.General_ErrorOccurred, error, NotificationType.Error));
+                    break;
+                case SithsUrl.AuthenticateAction:
+                    CurrentViewModel = new AuthenticationViewModel(ShowLoading, ShowStartView, failed);
+                    ShowWindow();
+                    break;
+                case SithsUrl.SignAction:
+                    CurrentViewModel = new SignatureViewModel(ShowLoading, ShowStartView, failed) { Message = url.GetParameter("message") };
+                    ShowWindow();
+                    break;
+                case SithsUrl.UnblockAction:
+                    ShowUntilComplete(complete => new UnblockViewModel(activeToken.Token, url.GetParameter("token"), ShowLoading, complete), null);
+                    break;
+                default:
+                    DisplayNotification(Resources.General_ErrorOccurred, string.Format(Resources.General_InvalidLaunchUrl, args[0]), NotificationType.Error);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The PIN login that a library asks for: success, cancel and failure bring back the screen that was
+        /// shown and then call the request's callback.
+        /// </summary>
+        private void ShowTokenLogin(PerformTokenLoginRequest request)
+        {
+            BaseViewModel shownViewModel = CurrentViewModel;
+            Action<Action> back = callback =>
+            {
+                CurrentViewModel = shownViewModel;
+                Task.Run(() => callback?.Invoke());
+            };
+            CurrentViewModel = new TokenLoginViewModel(new TokenInfo(request.Token), request.PinType, request.Message,
+                () => back(request.SuccessCallback), () => back(request.CancelCallback), error => back(() => request.ErrorCallback?.Invoke(error)));
+            Application.Current?.Dispatcher.Invoke(ShowWindow);
+        }
+
+        /// <summary>
+        /// Shows the screen that create makes until it calls complete, which answers and refreshes the cards; a
+        /// screen that completes while it is made (nothing to do) is not shown.
+        /// </summary>
+        private void ShowUntilComplete(Func<Action, BaseViewModel> create, Action answer)
+        {
+            bool completed = false;
+            BaseViewModel viewModel = create(() =>
+            {
+                completed = true;
+                answer?.Invoke();
+                Task.Run(RefreshTokens);
+            });
+            if (!completed)
+            {
+                CurrentViewModel = viewModel;
+                Application.Current?.Dispatcher.Invoke(ShowWindow);
+            }
+        }
+
+        private void ShowLoading()
+        {
+            CurrentViewModel = new LoadingViewModel(this);
+        }
+
         private void ShowStartView()
         {
             TokenInfo activeToken = GetActiveToken(false);
@@ -210,7 +349,7 @@ namespace AuthenticationClient.ViewModels
             return new ReadyViewModel(this)
             {
                 ValidToken = pendingRegistrations.Count == 0 && !activeToken.Token.IsPinBlocked(PinType.PIN1),
-                ShowActiveTokenShortcut = tokens.Count > 1
+                ShowActiveTokenShortcut = tokenService.Tokens.Count > 1
             };
         }
 
@@ -246,7 +385,7 @@ namespace AuthenticationClient.ViewModels
         private TokenContentViewModel CreateTokenContentViewModel()
         {
             TokenInfo activeToken = GetActiveToken(false);
-            var otherTokens = new ObservableCollection<KeyValuePair<string, string>>(tokens.Where(token => token != activeToken)
+            var otherTokens = new ObservableCollection<KeyValuePair<string, string>>(tokenService.Tokens.Where(token => token != activeToken)
                 .Select(token => new KeyValuePair<string, string>(token.TokenSerialNumber, $"{token.PersonDisplayName} ({token.TokenSerialNumber})")));
             return new TokenContentViewModel(this)
             {
@@ -298,23 +437,6 @@ namespace AuthenticationClient.ViewModels
                 return new string[0];
             }
             return RegistryUtils.GetLocalConfigurationNames() ?? new string[0];
-        }
-
-        private static List<TokenInfo> ReadTokens()
-        {
-            try
-            {
-                if (!TokenManager.Instance.IsInitialized())
-                {
-                    return new List<TokenInfo>();
-                }
-                return TokenManager.Instance.GetAvailableTokens().Select(token => new TokenInfo(token)).ToList();
-            }
-            catch (Exception e)
-            {
-                Log.Error("Could not read the cards: {0}", e.Message);
-                return new List<TokenInfo>();
-            }
         }
 
         /// <summary>

@@ -24,6 +24,11 @@ namespace AuthenticationClient.ViewModels
             }
         }
 
+        /// <summary>
+        /// The message of the sign launch URL, shown in SignatureView.
+        /// </summary>
+        public string Message { get; set; }
+
         public SignatureViewModel(Action signingInProgress, Action signingComplete, Action<NotificationMessage> signingFailed)
             : base(signingInProgress, signingComplete, signingFailed)
         {

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using CardMgmt;
@@ -34,8 +30,7 @@ namespace Security.Tests.EndToEnd
     {
         private static readonly Lazy<SoftHsmCard> cmsCard = new Lazy<SoftHsmCard>(() => SoftHsmCard.Make("Cms Card"));
         private readonly SoftHsmCard card = cmsCard.Value;
-        private readonly Process server;
-        private readonly BlockingCollection<string> output = new BlockingCollection<string>();
+        private readonly CmsStandIn server = new CmsStandIn();
         private readonly BlockingCollection<object> ui = new BlockingCollection<object>();
         private readonly BlockingCollection<CardMgmtServiceException> errors = new BlockingCollection<CardMgmtServiceException>();
         private readonly ICardMgmtManager manager = CardMgmtManager.Instance;
@@ -43,18 +38,6 @@ namespace Security.Tests.EndToEnd
 
         public CmsStandInTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CmsServer.exe");
-            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} card_admin \"{SoftHsmCard.PukFile}\"")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-            });
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) output.Add(e.Data); };
-            server.BeginOutputReadLine();
-
             IToken token = card.Token;
             certificate = token.GetCertificates(PinType.PIN1).First();
             var messenger = WeakReferenceMessenger.Default;
@@ -68,13 +51,9 @@ namespace Security.Tests.EndToEnd
 
         public void Dispose()
         {
-            manager.Disconnect();
-            TokenManager.Instance.TokensChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), manager, "TokensChanged");
-            WeakReferenceMessenger.Default.UnregisterAll(typeof(CardMgmtManager).GetField("messageProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager));
-            WeakReferenceMessenger.Default.UnregisterAll(manager);
+            CmsStandIn.Release(manager);
             WeakReferenceMessenger.Default.UnregisterAll(this);
-            server.StandardInput.Close();
-            if (!server.WaitForExit(10000)) { server.Kill(); }
+            server.Dispose();
         }
 
         private static void Login(IToken token, PinType pinType, string pin)
@@ -83,22 +62,9 @@ namespace Security.Tests.EndToEnd
             catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_ALREADY_LOGGED_IN) { }
         }
 
-        /// <summary>The next line of the stand-in's output that starts with the prefix and holds the text.</summary>
-        private string Expect(string prefix, string text = "")
-        {
-            var deadline = DateTime.Now.AddSeconds(60);
-            var skipped = new StringBuilder();
-            while (output.TryTake(out string line, (int)Math.Max(0, (deadline - DateTime.Now).TotalMilliseconds)))
-            {
-                if (line.StartsWith(prefix) && line.Contains(text)) { return line; }
-                skipped.AppendLine(line);
-            }
-            throw new Xunit.Sdk.XunitException($"the stand-in printed no {prefix} {text}, but:\n{skipped}");
-        }
-
         private (string url, string challenge) LaunchUrl()
         {
-            var query = new Uri(Expect("siths://cardmgmt")).Query.TrimStart('?').Split('&').Select(p => p.Split('='))
+            var query = new Uri(server.CardMgmtLaunchUrl).Query.TrimStart('?').Split('&').Select(p => p.Split('='))
                 .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
             return (query["url"], query["challenge"]);
         }
@@ -118,11 +84,11 @@ namespace Security.Tests.EndToEnd
         {
             var (url, challenge) = LaunchUrl();
             manager.Connect(url, challenge, SignWithCard(challenge), certificate);
-            Expect("CONNECT verified", "card_admin");
-            Expect("RESPONSE", "ConnectionVerifiedResp");
+            server.Expect("CONNECT verified", "card_admin");
+            server.Expect("RESPONSE", "ConnectionVerifiedResp");
 
-            server.StandardInput.WriteLine($"GetTokenReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
-            Assert.Contains($"\"tokenId\":\"{card.SerialNumber}\"", Expect("RESPONSE", "GetTokenResp"));
+            server.Send($"GetTokenReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
+            Assert.Contains($"\"tokenId\":\"{card.SerialNumber}\"", server.Expect("RESPONSE", "GetTokenResp"));
 
             // A blocked PIN2 is unblocked with the PUK that the service finds for the card.
             for (int i = 0; i < 3; i++)
@@ -130,8 +96,8 @@ namespace Security.Tests.EndToEnd
                 try { card.Token.Login(PinType.PIN2, StringUtils.ToSecureString("0000")); } catch (Pkcs11Exception) { }
             }
             Assert.True(card.Token.IsPinBlocked(PinType.PIN2));
-            server.StandardInput.WriteLine($"InitUnblockPinReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
-            Expect("RESPONSE", "InitUnblockPINResp");
+            server.Send($"InitUnblockPinReq {{\"tokenId\":\"{card.SerialNumber}\"}}");
+            server.Expect("RESPONSE", "InitUnblockPINResp");
             Assert.True(ui.TryTake(out object request, 60000), "the UI got no PerformUnblockRequest");
             var unblock = Assert.IsType<PerformUnblockRequest>(request);
             Assert.True(CmsUtils.PrepareDelayDecryptCmsData(unblock.EncryptedPukInfoCms, out byte[] algorithm, out byte[] key, out byte[] attributes));
@@ -147,10 +113,10 @@ namespace Security.Tests.EndToEnd
 
             // A card that comes is told to the service.
             SoftHsmCard.Make();
-            Expect("EVENT", "TOKEN_INSERTED");
+            server.Expect("EVENT", "TOKEN_INSERTED");
 
             manager.Disconnect();
-            Expect("EVENT", "CLIENT_CLOSED");
+            server.Expect("EVENT", "CLIENT_CLOSED");
         }
 
         [Fact]
@@ -158,7 +124,7 @@ namespace Security.Tests.EndToEnd
         {
             var (url, challenge) = LaunchUrl();
             manager.Connect(url, challenge, SignWithCard(challenge + "x"), certificate);
-            Expect("CONNECT refused");
+            server.Expect("CONNECT refused");
             Assert.True(errors.TryTake(out var error, 30000), "the error handler was not called");
             Assert.False(manager.IsConnected());
         }
