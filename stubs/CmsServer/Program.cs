@@ -384,31 +384,35 @@ namespace CmsServer
         protected override void OnMessage(MessageEventArgs e)
         {
             StompMessage frame = Serializer.Deserialize(e.Data);
-            switch (frame.Command)
+            if (frame == null)
             {
-                case "CONNECT":
-                case "STOMP":
-                    Send(Serializer.Serialize(new StompMessage("CONNECTED", new Dictionary<string, string> { { "version", "1.1" } })));
-                    break;
-                case "SUBSCRIBE":
-                    subscriptions[frame[StompHeader.Destination]] = frame[StompHeader.Id];
-                    break;
-                case "UNSUBSCRIBE":
-                    foreach (var subscription in subscriptions.Where(s => s.Value == frame[StompHeader.Id]).ToList())
-                    {
-                        subscriptions.TryRemove(subscription.Key, out _);
-                    }
-                    break;
-                case "SEND":
-                    try
-                    {
-                        service.Receive(this, frame[StompHeader.Destination], frame.Body);
-                    }
-                    catch (Exception error)
-                    {
-                        Program.Print($"ERROR {error.Message}");
-                    }
-                    break;
+                return;
+            }
+            if (frame.Command == StompCommand.Connect || frame.Command == "STOMP")
+            {
+                Send(Serializer.Serialize(new StompMessage(StompCommand.Connected, new Dictionary<string, string> { { "version", "1.1" } })));
+            }
+            else if (frame.Command == StompCommand.Subscribe)
+            {
+                subscriptions[frame[StompHeader.Destination]] = frame[StompHeader.Id];
+            }
+            else if (frame.Command == StompCommand.Unsubscribe)
+            {
+                foreach (var subscription in subscriptions.Where(s => s.Value == frame[StompHeader.Id]).ToList())
+                {
+                    subscriptions.TryRemove(subscription.Key, out _);
+                }
+            }
+            else if (frame.Command == StompCommand.Send)
+            {
+                try
+                {
+                    service.Receive(this, frame[StompHeader.Destination], frame.Body);
+                }
+                catch (Exception error)
+                {
+                    Program.Print($"ERROR {error.Message}");
+                }
             }
         }
 
@@ -421,11 +425,11 @@ namespace CmsServer
             var headers = new Dictionary<string, string>
             {
                 { StompHeader.Destination, destination },
-                { "subscription", subscription },
+                { StompHeader.Subscription, subscription },
                 { "message-id", (++messageCounter).ToString() },
                 { StompHeader.ContentType, "application/json" }
             };
-            Send(Serializer.Serialize(new StompMessage("MESSAGE", message.ToJson(NullValueHandling.Ignore), headers)));
+            Send(Serializer.Serialize(new StompMessage(StompCommand.Message, message.ToJson(NullValueHandling.Ignore), headers)));
         }
     }
 }

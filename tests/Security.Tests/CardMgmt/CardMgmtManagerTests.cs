@@ -73,23 +73,14 @@ namespace Security.Tests.CardMgmt
             messenger.Register<PerformReAuthenticationRequest>(this, (r, m) => ui.Add(m));
             messenger.Register<PerformUnblockRequest>(this, (r, m) => ui.Add(m));
             messenger.Register<PerformActivateTokenRequest>(this, (r, m) => ui.Add(m));
-            if (manager.IsInitialized()) { Release(); }
+            if (manager.IsInitialized()) { CmsStandIn.Release(manager); }
             manager.Initialize(null, () => new AuthenticationInfo { Certificate = authCertificate, TokenId = Card.SerialNumber, ReaderId = reader }, errors.Add);
         }
 
         public void Dispose()
         {
-            manager.Disconnect();
-            TokenManager.Instance.TokensChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), manager, "TokensChanged");
-            Release();
+            CmsStandIn.Release(manager);
             WeakReferenceMessenger.Default.UnregisterAll(this);
-        }
-
-        /// <summary>Undoes the registrations of an Initialize: the manager's and its message processor's.</summary>
-        private void Release()
-        {
-            WeakReferenceMessenger.Default.UnregisterAll(typeof(CardMgmtManager).GetField("messageProcessor", Private).GetValue(manager));
-            WeakReferenceMessenger.Default.UnregisterAll(manager);
         }
 
         private static string Pin(PinType pinType) => pinType == PinType.PIN1 ? SoftHsmCard.Pin1 : SoftHsmCard.Pin2;

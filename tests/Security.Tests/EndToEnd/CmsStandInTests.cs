@@ -1,4 +1,6 @@
 using System;
+using AuthenticationClient.Models;
+using AuthenticationClient.Utils;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -64,19 +66,14 @@ namespace Security.Tests.EndToEnd
 
         private (string url, string challenge) LaunchUrl()
         {
-            var query = new Uri(server.CardMgmtLaunchUrl).Query.TrimStart('?').Split('&').Select(p => p.Split('='))
-                .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
-            return (query["url"], query["challenge"]);
+            var launchUrl = new SithsUrl(server.CardMgmtLaunchUrl);
+            return (launchUrl.GetParameter("url"), launchUrl.GetParameter("challenge"));
         }
 
         private byte[] SignWithCard(string challenge)
         {
-            IToken token = card.Token;
-            Login(token, PinType.PIN1, SoftHsmCard.Pin1);
-            using (IMechanism mechanism = token.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS))
-            {
-                return token.Sign(PinType.PIN1, certificate, Encoding.UTF8.GetBytes(challenge), mechanism);
-            }
+            Login(card.Token, PinType.PIN1, SoftHsmCard.Pin1);
+            return AuthenticationUtils.SignChallenge(card.Token, PinType.PIN1, certificate, challenge);
         }
 
         [Fact]
