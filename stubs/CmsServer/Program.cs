@@ -403,6 +403,10 @@ namespace CmsServer
                     subscriptions.TryRemove(subscription.Key, out _);
                 }
             }
+            else if (frame.Command == StompCommand.Disconnect && frame.Headers.ContainsKey(StompHeader.Receipt))
+            {
+                Send(Serializer.Serialize(new StompMessage(StompCommand.Receipt, new Dictionary<string, string> { { StompHeader.ReceiptId, frame[StompHeader.Receipt] } })));
+            }
             else if (frame.Command == StompCommand.Send)
             {
                 try

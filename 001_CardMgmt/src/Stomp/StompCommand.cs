@@ -13,5 +13,6 @@ namespace CardMgmt.Stomp
         public static readonly string Message = "MESSAGE";
         public static readonly string Error = "ERROR";
         public static readonly string Disconnect = "DISCONNECT";
+        public static readonly string Receipt = "RECEIPT";
     }
 }

@@ -19,5 +19,9 @@ namespace CardMgmt.Stomp
         public static readonly string Host = "host";
         // The error description of an ERROR frame
         public static readonly string Message = "message";
+        // Asks the server to confirm a frame with a RECEIPT frame
+        public static readonly string Receipt = "receipt";
+        // The receipt that a RECEIPT frame confirms
+        public static readonly string ReceiptId = "receipt-id";
     }
 }

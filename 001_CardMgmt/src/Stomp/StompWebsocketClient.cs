@@ -22,6 +22,12 @@ namespace CardMgmt.Stomp
         /// <summary>Time to wait for the server to accept the connection, in milliseconds. </summary>
         private static readonly int ConnectTimeout = 30000;
 
+        private static readonly int ReceiptTimeout = 5000;
+
+        /// <summary>True on the thread that hands a received frame on, which can get no further frame meanwhile.</summary>
+        [ThreadStatic]
+        private static bool dispatching;
+
         /// <summary>The WebSocket connection to the server. </summary>
         private readonly WebSocket socket;
 
@@ -33,6 +39,8 @@ namespace CardMgmt.Stomp
 
         /// <summary>Completed with the server's CONNECTED (or ERROR) frame. </summary>
         private readonly TaskCompletionSource<StompMessage> connectResponse = new TaskCompletionSource<StompMessage>();
+
+        private readonly ManualResetEventSlim disconnectReceipt = new ManualResetEventSlim();
 
         /// <summary>The number of subscriptions made, used for their ids. </summary>
         private int subscriptionCount;
@@ -104,7 +112,15 @@ namespace CardMgmt.Stomp
         {
             if (socket.ReadyState == WebSocketState.Open)
             {
-                Transmit(new StompMessage(StompCommand.Disconnect));
+                // The server confirms the DISCONNECT once it has handled the frames sent before it, so that
+                // closing the socket does not drop them (STOMP 1.1 graceful disconnect)
+                var frame = new StompMessage(StompCommand.Disconnect);
+                frame[StompHeader.Receipt] = StompCommand.Disconnect;
+                Transmit(frame);
+                if (!dispatching)
+                {
+                    disconnectReceipt.Wait(ReceiptTimeout);
+                }
                 socket.Close();
             }
         }
@@ -123,6 +139,7 @@ namespace CardMgmt.Stomp
         /// </summary>
         private void Dispatch(string data)
         {
+            dispatching = true;
             try
             {
                 StompMessage frame = serializer.Deserialize(data);
@@ -147,6 +164,10 @@ namespace CardMgmt.Stomp
                 {
                     Log.Debug("STOMP server answered the connection request: {0}", frame.Command);
                 }
+                else if (frame.Command == StompCommand.Receipt && frame[StompHeader.ReceiptId] == StompCommand.Disconnect)
+                {
+                    disconnectReceipt.Set();
+                }
                 else if (frame.Command == StompCommand.Error)
                 {
                     Log.Error("STOMP server sent an error: {0} {1}", frame[StompHeader.Message], frame.Body);
@@ -155,6 +176,10 @@ namespace CardMgmt.Stomp
             catch (Exception e)
             {
                 Log.Error("Error while handling a STOMP frame: {0}", e.Message);
+            }
+            finally
+            {
+                dispatching = false;
             }
         }
     }
