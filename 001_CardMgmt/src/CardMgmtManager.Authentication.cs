@@ -21,9 +21,10 @@ namespace CardMgmt
 				if (message.Header.Type == MessageType.Error)
 				{
 					ErrorInfo error = message.GetBody<ErrorInfo>();
-					Log.Error("Card management service refused the authentication: {0}", error?.Message ?? error?.DetailedMessage);
+					string errorMessage = string.IsNullOrEmpty(error?.Message) ? error?.DetailedMessage : error.Message;
+					Log.Error("Card management service refused the authentication: {0}", errorMessage);
 					Disconnect();
-					InvokeErrorHandler(new CardMgmtServiceException(error));
+					InvokeErrorHandler(new CardMgmtServiceException(errorMessage, error));
 				}
 				else
 				{

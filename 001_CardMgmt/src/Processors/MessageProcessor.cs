@@ -166,7 +166,7 @@ namespace CardMgmt.Processors {
           // Trigger re-authentication (user pin entry from the OS dialog)
           Log.Debug("User was not logged in as required by card operation when processing message. Token login will be requested.");
           WeakReferenceMessenger.Default.Send(new PerformTokenLoginRequest() {
-            Token = this.tokenToProcess,
+            Token = message.Header.Name == MessageNameType.InitUnblockPinReq || message.Header.Name == MessageNameType.InitActivateTokenReq ? WeakReferenceMessenger.Default.Send<GetActiveTokenRequest>().Response.Token : this.tokenToProcess,
             PinType = PinType.PIN1,
             Message = "Vänligen ange legitimeringskoden (PIN1) för att slutföra åtgärden",
             SuccessCallback = () => {

@@ -49,8 +49,7 @@ namespace AuthenticationClient.Utils
         public static List<AuthenticationServiceRegistrationInfo> GetPendingRegistrations(IToken token, IAuthenticationService authenticationService)
         {
             var pendingRegistrations = new List<AuthenticationServiceRegistrationInfo>();
-            Dictionary<string, X509Certificate2> certificates = token.GetCertificates(PinType.PIN1)
-                .GroupBy(CertUtils.GetCredentialId).ToDictionary(group => group.Key, group => (X509Certificate2)group.First());
+            Dictionary<string, X509Certificate2> certificates = new TokenInfo(token).CredentialIds;
             if (certificates.Count == 0)
             {
                 return pendingRegistrations;

@@ -67,7 +67,19 @@ namespace Tokens.Implementations
             StringUtils.ProcessSecureString(pin, pinBytes => GetSession(pinType).Login(CKU.CKU_USER, pinBytes));
         }
 
-        public void Logout(PinType pinType) => GetSession(pinType).Logout();
+        /// <summary>
+        /// Logs the PIN out; a PIN that is not logged in is already logged out.
+        /// </summary>
+        public void Logout(PinType pinType)
+        {
+            try
+            {
+                GetSession(pinType).Logout();
+            }
+            catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_NOT_LOGGED_IN)
+            {
+            }
+        }
 
         public bool IsPinBlocked(PinType pinType) => GetTokenFlags(pinType).UserPinLocked;
 

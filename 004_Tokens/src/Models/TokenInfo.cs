@@ -7,7 +7,7 @@ using Tokens.Implementations;
 namespace Tokens.Models
 {
     /// <summary>
-    /// What the UI knows of a card: the token, its serial, its holder and its certificates by credential id.
+    /// What the UI knows of a card: the token, its serial, its holder and its authentication (PIN1) certificates by credential id.
     /// </summary>
     public class TokenInfo
     {
@@ -15,16 +15,10 @@ namespace Tokens.Models
         {
             Token = token;
             TokenSerialNumber = token.GetSerialNumber();
-            foreach (PinType pinType in token.GetSupportedPINTypes())
+            foreach (X509TokenCertificate certificate in token.GetCertificates(PinType.PIN1))
             {
-                foreach (X509TokenCertificate certificate in token.GetCertificates(pinType))
-                {
-                    CredentialIds[CertUtils.GetCredentialId(certificate)] = certificate;
-                    if (pinType == PinType.PIN1 && PersonDisplayName == null)
-                    {
-                        PersonDisplayName = CertUtils.GetDNComponent(certificate.Subject, "CN");
-                    }
-                }
+                CredentialIds[CertUtils.GetCredentialId(certificate)] = certificate;
+                PersonDisplayName = PersonDisplayName ?? CertUtils.GetDNComponent(certificate.Subject, "CN");
             }
         }
 

@@ -287,28 +287,35 @@ namespace Security.Tests.CardMgmt
         }
 
         [Fact]
-        public void InitActivateTokenReq_ProcessActivateTokenReq()
+        public void InitActivateTokenReq_ForAnotherCard_AsksPin1OfTheActiveCardThatSigns_ProcessActivateTokenReq()
         {
+            string other = SoftHsmCard.Default.SerialNumber;
             Connect(ConnectionModeType.CardAdministrator);
-            LogIn(PinType.PIN1, true);
-            var init = MessageUtils.CreateInitActivateTokenReq(new FetchPukInfo { TokenId = Card.SerialNumber });
-            var fetchPukInfo = VerifiedFetchPukInfo(Process(init, MessageNameType.InitActivateTokenResp), m => m.GetBody<InitActivateTokenResp>().CmsFetchPukInfo);
+            LogIn(PinType.PIN1, false);
+            var init = MessageUtils.CreateInitActivateTokenReq(new FetchPukInfo { TokenId = other });
+            Deliver(init);
+            Assert.Equal(Card.SerialNumber, Ui<PerformTokenLoginRequest>().Token.GetSerialNumber());
+            var fetchPukInfo = VerifiedFetchPukInfo(Answer(init, MessageNameType.InitActivateTokenResp), m => m.GetBody<InitActivateTokenResp>().CmsFetchPukInfo);
+            Assert.Empty(ui);
+            Assert.Equal(other, fetchPukInfo.TokenId);
             Assert.Equal(new[] { PinType.PIN1, PinType.PIN2 }, fetchPukInfo.FetchPukEntries.Select(entry => entry.PinType).ToArray());
 
             var process = MessageUtils.CreateProcessActivateTokenReq(new byte[] { 3 });
             Process(process, MessageNameType.ProcessActivateTokenResp);
             var activate = Ui<PerformActivateTokenRequest>();
-            Assert.Equal(Card.SerialNumber, activate.TokenId);
+            Assert.Equal(other, activate.TokenId);
             WeakReferenceMessenger.Default.Send(new PerformActivateTokenResponse { Request = activate.Request, TokenId = activate.TokenId });
-            Assert.Equal(Card.SerialNumber, Answer(process, MessageNameType.ProcessActivateTokenResp).GetBody<TokenInfo>().TokenId);
+            Assert.Equal(other, Answer(process, MessageNameType.ProcessActivateTokenResp).GetBody<TokenInfo>().TokenId);
         }
 
         [Fact]
-        public void LogoutPinReq_LogsOut()
+        public void LogoutPinReq_LogsOut_APinNotLoggedInIsAlreadyLoggedOut()
         {
             Connect(ConnectionModeType.CardAdministrator);
             LogIn(PinType.PIN1, true);
-            Process(MessageUtils.CreateLogoutPinReq(Card.SerialNumber, new List<PinType> { PinType.PIN1 }), MessageNameType.LogoutPinResp);
+            LogIn(PinType.PIN2, false);
+            Process(MessageUtils.CreateLogoutPinReq(Card.SerialNumber, new List<PinType> { PinType.PIN1, PinType.PIN2 }), MessageNameType.LogoutPinResp);
+            Assert.Empty(ui);
             Card.Token.Login(PinType.PIN1, StringUtils.ToSecureString(SoftHsmCard.Pin1));
         }
 
@@ -336,6 +343,7 @@ namespace Security.Tests.CardMgmt
             var refused = MessageUtils.CreateErrorResp(MessageNameType.ConnectResp, ErrorNameType.InvalidSession, "bad signature", "id");
             authenticationResponse.Invoke(manager, new object[] { stomp, JsonConvert.DeserializeObject<Message>(refused.ToJson()) });
             Assert.Equal(ErrorNameType.InvalidSession, Assert.Single(errors).RelatedError.Name);
+            Assert.Equal("bad signature", errors[0].Message);
             Assert.True(stomp.Disposed);
         }
 

@@ -97,7 +97,8 @@ namespace Security.Tests.Client
                 Assert.Equal(certificate, Assert.Single(pending.UnregisteredCertificates));
 
                 LoggedIn(token);
-                Assert.Equal(Base64Utils.Base64UrlDecode(credentialId), RegistrationUtils.RegisterCertificate(certificate, token, service));
+                Assert.All(new Tokens.Models.TokenInfo(token).CredentialIds, credential =>
+                    Assert.Equal(Base64Utils.Base64UrlDecode(credential.Key), RegistrationUtils.RegisterCertificate(credential.Value, token, service)));
                 Assert.Empty(RegistrationUtils.GetPendingRegistrations(token, service));
                 AuthenticationUtils.Authenticate(token, service);
 

@@ -41,8 +41,7 @@ namespace Security.Tests.TokenLayer
             Assert.Equal(Card.Name + " PIN2", token.GetTokenSlots()[PinType.PIN2].GetTokenInfo().Label.Trim());
             Assert.Equal(Card.SerialNumber, tokenInfo.TokenSerialNumber);
             Assert.Equal(Card.Name, tokenInfo.PersonDisplayName);
-            Assert.Equal(2, tokenInfo.CredentialIds.Count);
-            Assert.True(tokenInfo.CredentialIds.ContainsKey(CertUtils.GetCredentialId(Certificate(token, PinType.PIN2))));
+            Assert.Equal(CertUtils.GetCredentialId(Certificate(token, PinType.PIN1)), Assert.Single(tokenInfo.CredentialIds).Key);
             Assert.Equal(Card.Name, CertUtils.GetDNComponent(Certificate(token, PinType.PIN2).Subject, "CN"));
             Assert.False(token.IsPinBlocked(PinType.PIN1) || token.IsPukBlocked(PinType.PIN2) || token.IsPinFinalTry(PinType.PIN2));
         }
@@ -97,7 +96,7 @@ namespace Security.Tests.TokenLayer
                 Assert.Equal(CKR.CKR_USER_NOT_LOGGED_IN, Assert.Throws<Pkcs11Exception>(() => token.Sign(PinType.PIN1, certificate, data, mechanism)).RV);
             }
             Assert.True(CertUtils.VerifySignature(data, signature, certificate));
-            Assert.Equal(CKR.CKR_USER_NOT_LOGGED_IN, Assert.Throws<Pkcs11Exception>(() => token.Logout(PinType.PIN1)).RV);
+            token.Logout(PinType.PIN1);
         }
 
         [Fact]
