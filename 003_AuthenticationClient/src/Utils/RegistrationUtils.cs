@@ -46,10 +46,10 @@ namespace AuthenticationClient.Utils
         /// </summary>
         /// <returns>The registration the card still needs, or none when all are known or the service
         /// could not be asked (logged).</returns>
-        public static List<AuthenticationServiceRegistrationInfo> GetPendingRegistrations(IToken token, IAuthenticationService authenticationService)
+        public static List<AuthenticationServiceRegistrationInfo> GetPendingRegistrations(TokenInfo tokenInfo, IAuthenticationService authenticationService)
         {
             var pendingRegistrations = new List<AuthenticationServiceRegistrationInfo>();
-            Dictionary<string, X509Certificate2> certificates = new TokenInfo(token).CredentialIds;
+            Dictionary<string, X509Certificate2> certificates = tokenInfo.CredentialIds;
             if (certificates.Count == 0)
             {
                 return pendingRegistrations;

@@ -127,7 +127,7 @@ namespace AuthenticationClient.ViewModels
             ProcessTokenValidityExtension();
             TokenInfo activeToken = GetActiveToken(false);
             pendingRegistrations = activeToken == null ? new List<AuthenticationServiceRegistrationInfo>()
-                : RegistrationUtils.GetPendingRegistrations(activeToken.Token, ServiceManager.AuthenticationService);
+                : RegistrationUtils.GetPendingRegistrations(activeToken, ServiceManager.AuthenticationService);
             ShowStartView();
         }
 

@@ -91,7 +91,7 @@ namespace Security.Tests.CardMgmt
             {
                 if (loggedIn) { Card.Token.Login(pinType, StringUtils.ToSecureString(Pin(pinType))); } else { Card.Token.Logout(pinType); }
             }
-            catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_ALREADY_LOGGED_IN || e.RV == CKR.CKR_USER_NOT_LOGGED_IN) { }
+            catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_ALREADY_LOGGED_IN) { }
         }
 
         private static Message Request(MessageNameType name, object body = null) =>

@@ -85,6 +85,7 @@ namespace Security.Tests.Client
         public void AuthenticationServiceRegistersThenAuthenticatesTheCard()
         {
             IToken token = card.Token;
+            var tokenInfo = new Tokens.Models.TokenInfo(token);
             X509Certificate2 certificate = token.GetCertificates(PinType.PIN1).First();
             string credentialId = CertUtils.GetCredentialId(certificate);
             var start = new StartRequest() { CredentialIds = new List<string> { credentialId } };
@@ -93,13 +94,13 @@ namespace Security.Tests.Client
                 var service = new AuthenticationService(cms.AuthenticationServiceUrl);
                 var notRegistered = Assert.Throws<NotRegisteredException>(() => service.Start(start));
                 Assert.Equal(credentialId, Base64Utils.Base64UrlEncode(Assert.Single(notRegistered.UnregisteredCredentialIds)));
-                var pending = Assert.Single(RegistrationUtils.GetPendingRegistrations(token, service));
+                var pending = Assert.Single(RegistrationUtils.GetPendingRegistrations(tokenInfo, service));
                 Assert.Equal(certificate, Assert.Single(pending.UnregisteredCertificates));
 
                 LoggedIn(token);
-                Assert.All(new Tokens.Models.TokenInfo(token).CredentialIds, credential =>
+                Assert.All(tokenInfo.CredentialIds, credential =>
                     Assert.Equal(Base64Utils.Base64UrlDecode(credential.Key), RegistrationUtils.RegisterCertificate(credential.Value, token, service)));
-                Assert.Empty(RegistrationUtils.GetPendingRegistrations(token, service));
+                Assert.Empty(RegistrationUtils.GetPendingRegistrations(tokenInfo, service));
                 AuthenticationUtils.Authenticate(token, service);
 
                 string challenge = service.Start(start).Challenge;
