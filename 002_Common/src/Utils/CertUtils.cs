@@ -119,10 +119,11 @@ namespace Common.Utils
             var targetSelector = new X509CertStoreSelector();
             targetSelector.Certificate = certParser.ReadCertificate(certificate.GetRawCertData());
 
-            // The missing anchor is logged, but execution goes on to the builder parameters.
+            // Without an anchor no path can be built, and the builder parameters would throw.
             if (trustAnchors.IsEmpty)
             {
                 Log.Error("Missing trusted root certificate");
+                return validated;
             }
 
             var builderParams = new PkixBuilderParameters(trustAnchors, targetSelector);
@@ -349,7 +350,7 @@ namespace Common.Utils
                 {
                     space++;
                 }
-                else
+                else if (i + 1 < base64encoded.Length)
                 {
                     s.Append(Environment.NewLine);
                     space = 1;

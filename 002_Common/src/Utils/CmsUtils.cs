@@ -148,6 +148,11 @@ namespace Common.Utils
         {
             CmsSignedData cmsSignedData = new CmsSignedData(signedData);
 
+            if (cmsSignedData.GetSignerInfos().Count == 0)
+            {
+                throw new CmsException("CMS signature verification failed");
+            }
+
             foreach (SignerInformation si in cmsSignedData.GetSignerInfos().GetSigners())
             {
                 if (!si.Verify(publicKey))

@@ -52,7 +52,7 @@ namespace Common.Utils
             if (mask == null)
                 return data1 == data2;
 
-            if (data1 != null && data2 != null && data1.Length == data2.Length && data1.Length == mask.Length)
+            if (data1 != null && data2 != null && data1.Length == data2.Length && data1.Length == mask.Length && data1.Length % 2 == 0)
             {
                 byte[] data1Bytes = FromHexString(data1);
                 byte[] data2Bytes = FromHexString(data2);

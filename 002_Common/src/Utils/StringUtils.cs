@@ -99,14 +99,13 @@ namespace Common.Utils
                 sBStr = Marshal.SecureStringToBSTR(s);
                 unsafe
                 {
-                    var sPtr = (byte*) sBStr.ToPointer();
+                    var sPtr = (char*) sBStr.ToPointer();
 
-                    decryptedBytes = new byte[s.Length];
+                    decryptedBytes = new byte[Encoding.UTF8.GetByteCount(sPtr, s.Length)];
                     byteHandle =
                         System.Runtime.InteropServices.GCHandle.Alloc(decryptedBytes,
                             System.Runtime.InteropServices.GCHandleType.Pinned);
-                    for (int i = 0; i < decryptedBytes.Length; i++)
-                        decryptedBytes[i] = sPtr[i * 2];
+                    Encoding.UTF8.GetBytes(sPtr, s.Length, (byte*) byteHandle.AddrOfPinnedObject(), decryptedBytes.Length);
 
                     return func(decryptedBytes);
                 }
@@ -145,14 +144,13 @@ namespace Common.Utils
                 sBStr = Marshal.SecureStringToBSTR(s);
                 unsafe
                 {
-                    var sPtr = (byte*) sBStr.ToPointer();
+                    var sPtr = (char*) sBStr.ToPointer();
 
-                    decryptedBytes = new byte[s.Length];
+                    decryptedBytes = new byte[Encoding.UTF8.GetByteCount(sPtr, s.Length)];
                     byteHandle =
                         System.Runtime.InteropServices.GCHandle.Alloc(decryptedBytes,
                             System.Runtime.InteropServices.GCHandleType.Pinned);
-                    for (int i = 0; i < decryptedBytes.Length; i++)
-                        decryptedBytes[i] = sPtr[i * 2];
+                    Encoding.UTF8.GetBytes(sPtr, s.Length, (byte*) byteHandle.AddrOfPinnedObject(), decryptedBytes.Length);
 
                     func(decryptedBytes);
                 }

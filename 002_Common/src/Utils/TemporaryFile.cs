@@ -45,6 +45,8 @@ namespace Common.Utils
             catch (Exception e)
             {
                 Log.Error("Failed to create temporary file: {0}", e.Message);
+                tempFile?.Dispose();
+                tempFile = null;
             }
 
             return tempFile;
@@ -61,7 +63,7 @@ namespace Common.Utils
             }
             catch (Exception e)
             {
-                Log.Error($"Failed to remove temporary file: {this.Path}", e.Message);
+                Log.Error("Failed to remove temporary file {0}: {1}", this.Path, e.Message);
             }
         }
     }

@@ -65,7 +65,7 @@ namespace AuthenticationClient.ViewModels
                 if (credential.Certificate != null)
                 {
                     var tempFile = TemporaryFile.CreateTemporaryFile(credential.Certificate.RawData, ".cer");
-                    if (tempFile.Path != null)
+                    if (tempFile?.Path != null)
                         Process.Start(tempFile.Path).WaitForInputIdle();
                 }
             }

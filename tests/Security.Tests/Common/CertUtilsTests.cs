@@ -45,6 +45,7 @@ namespace Security.Tests.Common
             Assert.True(CertUtils.ValidateCertificate(Dotnet(HolderCertificate), new List<X509Certificate2> { root }));
             Assert.False(CertUtils.ValidateCertificate(Dotnet(HolderCertificate), new List<X509Certificate2> { stranger }));
             Assert.False(CertUtils.ValidateCertificate(stranger, new List<X509Certificate2> { root }));
+            Assert.False(CertUtils.ValidateCertificate(stranger, new List<X509Certificate2> { Dotnet(HolderCertificate) }));
         }
 
         [Fact]
@@ -65,6 +66,8 @@ namespace Security.Tests.Common
             var lines = CertUtils.GetPemEncoded(data, "-----BEGIN X-----", "-----END X-----").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             var base64 = Convert.ToBase64String(data);
             Assert.Equal(new[] { "-----BEGIN X-----", base64.Substring(0, 64), base64.Substring(64, 64), base64.Substring(128), "-----END X-----", "" }, lines);
+            var fullLine = CertUtils.GetPemEncoded(new byte[48], "-----BEGIN X-----", "-----END X-----").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.Equal(new[] { "-----BEGIN X-----", new string('A', 64), "-----END X-----", "" }, fullLine);
         }
 
         [Fact]

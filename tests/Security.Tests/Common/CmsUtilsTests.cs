@@ -19,6 +19,8 @@ namespace Security.Tests.Common
             Assert.Equal(Data, CmsUtils.VerifyCmsData(signed, HolderCertificate));
             Assert.Equal(Data, CmsUtils.GetCmsDataContent(signed));
             Assert.Throws<CmsException>(() => CmsUtils.VerifyCmsData(signed, RootCertificate));
+            var unsigned = new CmsSignedDataGenerator().Generate(new CmsProcessableByteArray(Data), true).GetEncoded();
+            Assert.Throws<CmsException>(() => CmsUtils.VerifyCmsData(unsigned, HolderCertificate));
         }
 
         [Fact]

@@ -50,8 +50,10 @@ namespace Security.Tests.Common
             Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("1234"), StringUtils.ToSecureString("12345")));
             Assert.True(StringUtils.IsSecureStringEqual(null, null));
             Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("1234"), null));
+            Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("Łódź"), StringUtils.ToSecureString("Aódź")));
             Assert.True(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString("0189"), StringUtils.NumericalCharacters));
             Assert.False(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString("01a9"), StringUtils.NumericalCharacters));
+            Assert.False(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString("01İ9"), StringUtils.NumericalCharacters));
             Assert.False(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString(""), StringUtils.NumericalCharacters));
         }
 
