@@ -215,6 +215,7 @@ namespace CardMgmt.Processors {
       this.tokenToProcess = this.GetToken(genCsrReq.TokenId);
       if (this.tokenToProcess != null) {
         Pkcs10CertificationRequest pkcs10 = null;
+        IToken csrToken = this.tokenToProcess;
 
         if (genCsrReq.KeySpecification.Type == KeySpecType.Signature) {
           // Signature certificate requires the token's UserPIN (PIN2)
@@ -224,7 +225,7 @@ namespace CardMgmt.Processors {
             PinType = PinType.PIN2,
             Message = "Vänligen ange underskriftskoden (PIN2) för att skapa en ny certifikatsbegäran",
             SuccessCallback = () => {
-              pkcs10 = this.tokenToProcess.GenerateCsr(PinType.PIN2, genCsrReq.Subject, genCsrReq.KeySpecification);
+              pkcs10 = csrToken.GenerateCsr(PinType.PIN2, genCsrReq.Subject, genCsrReq.KeySpecification);
 
               // Send response
               response = MessageUtils.CreateGenCsrResp(genCsrReq.Id, pkcs10, genCsrReq.KeySpecification.KeyId, request.Header.Id);
@@ -508,7 +509,7 @@ namespace CardMgmt.Processors {
     /// Processes a UnblockToken Request.
     /// </summary>
     /// <param name="request">The request message to process.</param>
-    /// <returns>A response (may be an error response).</returns>
+    /// <returns>No response: it is sent when the UI answers with PerformUnblockResponse.</returns>
     /// <exception cref="TokenException">If an error occurs during the unblock operation.</exception>
     private Message ProcessUnblockPinReq(Message request) {
       ProcessUnblockPinReq processUnblockPinReq = request.GetBody<ProcessUnblockPinReq>();
@@ -516,7 +517,7 @@ namespace CardMgmt.Processors {
       TokenInfo tokenInfo = GetTokenInfo(this.tokenToProcess);
       WeakReferenceMessenger.Default.Send(new PerformUnblockRequest() { TokenId = tokenInfo.TokenId, Request = request, EncryptedPukInfoCms = processUnblockPinReq.CmsPukInfo });
 
-      return MessageUtils.CreateProcessUnblockPinResp(tokenInfo, request.Header.Id);
+      return null;
     }
 
     /// <summary>
@@ -576,7 +577,7 @@ namespace CardMgmt.Processors {
     /// Processes a ActivateToken Request.
     /// </summary>
     /// <param name="request">The request message to process.</param>
-    /// <returns>A response (may be an error response).</returns>
+    /// <returns>No response: it is sent when the UI answers with PerformActivateTokenResponse.</returns>
     /// <exception cref="TokenException">If an error occurs during the token operation.</exception>
     private Message ProcessActivateTokenReq(Message request) {
       var processActivateTokenReq = request.GetBody<ProcessActivateTokenReq>();
@@ -584,7 +585,7 @@ namespace CardMgmt.Processors {
       TokenInfo tokenInfo = GetTokenInfo(this.tokenToProcess);
       WeakReferenceMessenger.Default.Send(new PerformActivateTokenRequest() { TokenId = tokenInfo.TokenId, Request = request, EncryptedPukInfoCms = processActivateTokenReq.CmsPukInfo });
 
-      return MessageUtils.CreateProcessActivateTokenResp(tokenInfo, request.Header.Id);
+      return null;
     }
 
     /// <summary>

@@ -210,6 +210,26 @@ namespace Security.Tests.CardMgmt
         }
 
         [Fact]
+        public void GenCsrReq_SignatureKeyOfItsCard_WhenAnotherCardIsProcessedDuringThePin2Login()
+        {
+            Connect(ConnectionModeType.CardAdministrator);
+            LogIn(PinType.PIN2, false);
+            var other = MessageUtils.CreateLogoutPinReq(SoftHsmCard.Default.SerialNumber, new List<PinType> { PinType.PIN2 });
+            WeakReferenceMessenger.Default.Unregister<PerformTokenLoginRequest>(this);
+            WeakReferenceMessenger.Default.Register<PerformTokenLoginRequest>(this, (r, m) =>
+            {
+                Deliver(other);
+                m.Token.Login(m.PinType, StringUtils.ToSecureString(SoftHsmCard.Pin2));
+                m.SuccessCallback();
+            });
+            string keyId = CertUtils.GenerateKeyId(Card.Token.GetCertificates(PinType.PIN2).First());
+            var request = MessageUtils.CreateGenCsrReq(Card.SerialNumber, "CN=CardMgmt Card", KeySpecType.Signature, AlgorithmType.Rsa, "2048", keyId);
+            Deliver(request);
+            Answer(other, MessageNameType.LogoutPinResp);
+            Assert.Equal(keyId, CertUtils.GenerateKeyId(new Pkcs10CertificationRequest(Answer(request, MessageNameType.GenCsrResp).GetBody<GenCsrResp>().Csr)));
+        }
+
+        [Fact]
         public void DownloadCertReq_StoresAndDeletesReplaced_DelCertReqDeletes()
         {
             Connect(ConnectionModeType.CardAdministrator);
@@ -273,8 +293,9 @@ namespace Security.Tests.CardMgmt
             Assert.Equal((PinType.PIN2, UnblockType.Puk), (entry.PinType, entry.Type));
 
             var process = MessageUtils.CreateProcessUnblockPinReq(new byte[] { 1, 2 });
-            Process(process, MessageNameType.ProcessUnblockPinResp);
+            Deliver(process);
             var unblock = Ui<PerformUnblockRequest>();
+            Assert.Empty(stomp.Sent);
             Assert.Equal(Card.SerialNumber, unblock.TokenId);
             Assert.Equal(new byte[] { 1, 2 }, unblock.EncryptedPukInfoCms);
             Card.Token.UnblockPIN(PinType.PIN2, StringUtils.ToSecureString(SoftHsmCard.Pin2), StringUtils.ToSecureString(SoftHsmCard.Puk2));
@@ -301,8 +322,9 @@ namespace Security.Tests.CardMgmt
             Assert.Equal(new[] { PinType.PIN1, PinType.PIN2 }, fetchPukInfo.FetchPukEntries.Select(entry => entry.PinType).ToArray());
 
             var process = MessageUtils.CreateProcessActivateTokenReq(new byte[] { 3 });
-            Process(process, MessageNameType.ProcessActivateTokenResp);
+            Deliver(process);
             var activate = Ui<PerformActivateTokenRequest>();
+            Assert.Empty(stomp.Sent);
             Assert.Equal(other, activate.TokenId);
             WeakReferenceMessenger.Default.Send(new PerformActivateTokenResponse { Request = activate.Request, TokenId = activate.TokenId });
             Assert.Equal(other, Answer(process, MessageNameType.ProcessActivateTokenResp).GetBody<TokenInfo>().TokenId);

@@ -39,8 +39,8 @@ namespace CardMgmt.Models.Messages.Cms
         public byte[] Certificate { get; set; }
 
         /// <summary>
-        /// A JSON array containing zero or more strings. Each string is composed of a hex 
-        /// encoded certificate ID from the GetToken response message.
+        /// A JSON array containing zero or more strings. Each string is a Base64 encoded
+        /// certificate in DER format from the GetToken response message.
         /// </summary>
         [JsonProperty("replaces")]
         public List<byte[]> Replaces { get; set; }
