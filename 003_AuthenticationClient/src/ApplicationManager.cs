@@ -38,7 +38,7 @@ namespace AuthenticationClient
         /// <summary>
         /// Contains the application guid based on the assembly running.
         /// </summary>
-        public static readonly string ApplicationGUID = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+        public static readonly string ApplicationGUID = typeof(ApplicationManager).GUID.ToString();
         /// <summary>
         /// Contains a list of handlers for the newly run application.
         /// </summary>
@@ -58,7 +58,7 @@ namespace AuthenticationClient
         /// <summary>
         /// The mutex used to control the one instance of the application.
         /// </summary>
-        private static readonly Mutex applicationMutex = new Mutex(true, @"Local\" + ApplicationGUID);
+        private static readonly Mutex applicationMutex = new Mutex(false, @"Local\" + ApplicationGUID);
 
         /// <summary>
         /// When the application was run.

@@ -335,6 +335,8 @@ namespace AuthenticationClient.ViewModels
                             newPin1.Dispose();
                         }
 
+                        isActivateExecuting = false;
+
                         // Execute any complete steps specified for view
                         if (activateComplete != null)
                         {
@@ -343,9 +345,10 @@ namespace AuthenticationClient.ViewModels
                     }
                 });
             }
-            finally
+            catch
             {
                 isActivateExecuting = false;
+                throw;
             }
         }
 

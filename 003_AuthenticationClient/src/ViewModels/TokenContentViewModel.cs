@@ -103,6 +103,7 @@ namespace AuthenticationClient.ViewModels
                             }
                             catch
                             {
+                                MainViewModel.TokenContentViewCommand.Execute(null);
                                 MainViewModel.DisplayNotification(AuthenticationClient.Properties.Resources.TokenContent_DeleteFailedTitle, AuthenticationClient.Properties.Resources.TokenContent_DeleteFailed, Common.Models.NotificationType.Error);
                                 throw;
                             }

@@ -141,7 +141,7 @@ namespace AuthenticationClient.ViewModels
                             {
                                 // PUK is blocked. Inform user.
                                 ExecuteClearErrorsCommand();
-                                MainViewModel.DisplayNotification(AuthenticationClient.Properties.Resources.Unblock_PukLocked_Title, AuthenticationClient.Properties.Resources.Unblock_PukLocked_Message, Common.Models.NotificationType.Success);
+                                MainViewModel.DisplayNotification(AuthenticationClient.Properties.Resources.Unblock_PukLocked_Title, AuthenticationClient.Properties.Resources.Unblock_PukLocked_Message, Common.Models.NotificationType.Information);
                             }
                             else if (e.RV == CKR.CKR_PIN_LEN_RANGE)
                                 // The provided PUK or PIN codes are of incorrect size

@@ -449,13 +449,15 @@ namespace AuthenticationClient.ViewModels
                             pinValues[PinType.PIN2].Dispose();
                         }
 
+                        isUnblockExecuting = false;
                         unblockComplete();
                     }
                 });
             }
-            finally
+            catch
             {
                 isUnblockExecuting = false;
+                throw;
             }
         }
 
