@@ -15,8 +15,8 @@ namespace Common.Utils
         {
             if (data != null)
             {
-                var base64UrlEncodedText = Base64Encode(data);
-                return base64UrlEncodedText.Replace('+', '-').Replace('/', '_').TrimEnd('=');
+                var base64Text = Base64Encode(data);
+                return base64Text.Replace('+', '-').Replace('/', '_').TrimEnd('=');
             }
             return null;
         }
@@ -34,14 +34,14 @@ namespace Common.Utils
             {
                 // Unpadded text of length 4n+2 needs "==" and 4n+3 needs "=", so "QQ" becomes
                 // "QQ==". Length 4n+1 passes unchanged and the decoder throws FormatException.
-                var base64EncodetText = (b64UrlData.Length % 4) switch
+                var paddedText = (b64UrlData.Length % 4) switch
                 {
                     2 => b64UrlData + "==",
                     3 => b64UrlData + "=",
                     _ => b64UrlData
                 };
 
-                return Convert.FromBase64String(base64EncodetText.Replace('-', '+').Replace('_', '/'));
+                return Convert.FromBase64String(paddedText.Replace('-', '+').Replace('_', '/'));
             }
             return null;
         }

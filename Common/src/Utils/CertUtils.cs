@@ -56,12 +56,12 @@ namespace Common.Utils
                 var dnEntries = dn.Split(',');
                 foreach (var entry in dnEntries)
                 {
-                    var c = entry.Trim().Split('=');
-                    if (c != null && c.Length == 2)
+                    var nameAndValue = entry.Trim().Split('=');
+                    if (nameAndValue != null && nameAndValue.Length == 2)
                     {
-                        if (c[0].Trim() == component)
+                        if (nameAndValue[0].Trim() == component)
                         {
-                            return c[1].Trim();
+                            return nameAndValue[1].Trim();
                         }
                     }
                 }
@@ -213,11 +213,11 @@ namespace Common.Utils
                     // copy the private key into the csp 
                     csp.ImportParameters((certificate.PrivateKey as RSACryptoServiceProvider).ExportParameters(true));
                     // create the signature using RSA private key/PKCS#1 15 padding
-                    var rsa = new RSAPKCS1SignatureFormatter(csp);
+                    var signatureFormatter = new RSAPKCS1SignatureFormatter(csp);
                     // tell it what form the hash is in
-                    rsa.SetHashAlgorithm("SHA256");
+                    signatureFormatter.SetHashAlgorithm("SHA256");
                     // compute the signature
-                    sigData = rsa.CreateSignature(dataDigestValue);
+                    sigData = signatureFormatter.CreateSignature(dataDigestValue);
                 }
             }
             return sigData;
@@ -270,8 +270,7 @@ namespace Common.Utils
             // The Exportable flag is what lets the certificate-based SignData export the private
             // key parameters.
             var certificate = new X509Certificate2(pkcs12Data, pkcs12Password, X509KeyStorageFlags.Exportable);
-            var signature = SignData(data, certificate);
-            return signature;
+            return SignData(data, certificate);
         }
 
         /// <summary>
@@ -338,27 +337,27 @@ namespace Common.Utils
         /// </summary>
         public static string GetPemEncoded(byte[] data, string header, string footer, int width = 64)
         {
-            var s = new StringBuilder();
+            var pem = new StringBuilder();
             var base64encoded = Base64Utils.Base64Encode(data);
-            s.Append($"{header}{Environment.NewLine}");
+            pem.Append($"{header}{Environment.NewLine}");
 
-            int space = 1;
+            int lineLength = 1;
             for (int i = 0; i < base64encoded.Length; i++)
             {
-                s.Append(base64encoded[i]);
-                if (space < width)
+                pem.Append(base64encoded[i]);
+                if (lineLength < width)
                 {
-                    space++;
+                    lineLength++;
                 }
                 else if (i + 1 < base64encoded.Length)
                 {
-                    s.Append(Environment.NewLine);
-                    space = 1;
+                    pem.Append(Environment.NewLine);
+                    lineLength = 1;
                 }
             }
 
-            s.Append($"{Environment.NewLine}{footer}{Environment.NewLine}");
-            return s.ToString();
+            pem.Append($"{Environment.NewLine}{footer}{Environment.NewLine}");
+            return pem.ToString();
         }
 
         /// <summary>
@@ -448,7 +447,7 @@ namespace Common.Utils
             {
                 ISignatureFactory signatureFactory = new Asn1SignatureFactory(algorithm, caPrivateKey, Random);
 
-                var key_purpose_ids = new List<DerObjectIdentifier>()
+                var keyPurposeIds = new List<DerObjectIdentifier>()
                 {
                     KeyPurposeID.IdKPClientAuth
                 };
@@ -466,7 +465,7 @@ namespace Common.Utils
                 // clock is slightly behind.
                 certificateGenerator.SetNotBefore(DateTime.UtcNow.Subtract(new TimeSpan(0, 15, 0)));
                 // Extended key usage allows client authentication only and is marked non-critical.
-                certificateGenerator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(key_purpose_ids));
+                certificateGenerator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(keyPurposeIds));
 
                 // The subject key identifier is derived from the subject's public key, so it stays
                 // linked to that key.

@@ -84,7 +84,7 @@ namespace Common.Utils
 
                 attributes.Add(new Org.BouncyCastle.Asn1.Cms.Attribute(
                     new DerObjectIdentifier(Pkcs9SigningTimeOid),
-                    new DerSet(new Org.BouncyCastle.Asn1.Cms.Time((Asn1Object)new DerUtcTime(DateTime.UtcNow)))));
+                    new DerSet(new Org.BouncyCastle.Asn1.Cms.Time(new DerUtcTime(DateTime.UtcNow)))));
 
                 signedAttributes = DerSet.FromVector(attributes);
                 toBeSigned = signedAttributes.GetDerEncoded();
