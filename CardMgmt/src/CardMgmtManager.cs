@@ -82,7 +82,7 @@ namespace CardMgmt
 		{
 			this.errorHandler = errorHandler;
 			stompHeaders = new Dictionary<string, string> { { "accept-version", AcceptableStompVersion } };
-			if (Log.IsDebugEnabled) { Log.Debug("Using STOMP headers: {0}", Newtonsoft.Json.JsonConvert.SerializeObject(stompHeaders)); }
+			if (Log.IsDebugEnabled) { Log.Debug("Using STOMP headers: {0}", JsonConvert.SerializeObject(stompHeaders)); }
 
 			TokenManager.Instance.TokensChanged += TokensChanged;
 			messageProcessor = new MessageProcessor(getAuthenticationInfo);
@@ -132,8 +132,8 @@ namespace CardMgmt
 				connected = true;
 				activeCertificate = signatureCertificate;
 
-				Log.Debug("Starting to keep the connection alive (Interval = {0} ms).", Common.Models.Constants.CardMgmtKeepAliveInterval);
-				keepAliveTimer = new System.Threading.Timer(SendKeepAlive, null, Common.Models.Constants.CardMgmtKeepAliveInterval, Common.Models.Constants.CardMgmtKeepAliveInterval);
+				Log.Debug("Starting to keep the connection alive (Interval = {0} ms).", Constants.CardMgmtKeepAliveInterval);
+				keepAliveTimer = new System.Threading.Timer(SendKeepAlive, null, Constants.CardMgmtKeepAliveInterval, Constants.CardMgmtKeepAliveInterval);
 
 				if (Log.IsDebugEnabled) { Log.Debug("Sending authentication request: {0}", message.ToJson(NullValueHandling.Ignore)); }
 				stompClient.Send(message, $"{AuthenticationRequestTopic}/{clientNonce}", stompHeaders);
@@ -297,14 +297,13 @@ namespace CardMgmt
 			{
 				try
 				{
-					if (args is DeviceChangeEventArgs)
+					if (args is DeviceChangeEventArgs changeArgs)
 					{
-						DeviceChangeEventArgs changeArgs = args as DeviceChangeEventArgs;
-						List<string> readerList = new List<string>();
+						List<string> attachedList = new List<string>();
 
 						foreach (var readerName in changeArgs.AttachedReaders)
 						{
-							readerList.Add(readerName);
+							attachedList.Add(readerName);
 							SendEvent(MessageNameType.ReaderAddedEvent, new ReaderInfo { ReaderId = readerName, Type = ReaderType.Physical, HasToken = false });
 						}
 
@@ -315,11 +314,10 @@ namespace CardMgmt
 							SendEvent(MessageNameType.ReaderRemovedEvent, new ReaderInfo { ReaderId = readerName, Type = ReaderType.Physical, HasToken = false });
 						}
 
-						Log.Debug("Card reader event received (attachedReaders=[{0}], detachedReaders=[{1}])", string.Join(",", readerList), string.Join(",", detachedList));
+						Log.Debug("Card reader event received (attachedReaders=[{0}], detachedReaders=[{1}])", string.Join(",", attachedList), string.Join(",", detachedList));
 					}
-					else if (args is CardStatusEventArgs)
+					else if (args is CardStatusEventArgs cardStatus)
 					{
-						CardStatusEventArgs cardStatus = args as CardStatusEventArgs;
 						if (cardStatus.State == PCSC.SCRState.Present)
 						{
 							SendEvent(MessageNameType.TokenInsertedEvent, new ReaderInfo { ReaderId = cardStatus.ReaderName, Type = ReaderType.Physical, HasToken = true });

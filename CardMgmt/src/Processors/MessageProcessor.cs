@@ -78,7 +78,7 @@ namespace CardMgmt.Processors {
       });
 
       WeakReferenceMessenger.Default.Register<PerformActivateTokenResponse>(this, (recipient, message) => {
-        Log.Debug("Received PerformActivateResponse");
+        Log.Debug("Received PerformActivateTokenResponse");
 
         var response = MessageUtils.CreateProcessActivateTokenResp(GetTokenInfo(GetToken(message.TokenId)), message.Request.Header.Id);
         WeakReferenceMessenger.Default.Send(response);
@@ -218,7 +218,7 @@ namespace CardMgmt.Processors {
         IToken csrToken = this.tokenToProcess;
 
         if (genCsrReq.KeySpecification.Type == KeySpecType.Signature) {
-          // Signature certificate requires the token's UserPIN (PIN2)
+          // Signature certificate requires PIN2
 
           WeakReferenceMessenger.Default.Send(new PerformTokenLoginRequest() {
             Token = this.tokenToProcess,
@@ -243,7 +243,7 @@ namespace CardMgmt.Processors {
             },
           });
         } else {
-          // Regular certificate requires the token's SO PIN (PIN1)
+          // Regular certificate requires PIN1
           pkcs10 = this.tokenToProcess.GenerateCsr(PinType.PIN1, genCsrReq.Subject, genCsrReq.KeySpecification);
 
           // Send response
@@ -487,7 +487,7 @@ namespace CardMgmt.Processors {
         Message fetchPukMessage = MessageUtils.CreateFetchPukInfo(fetchPukInfoCms);
         byte[] dataToSign = Encoding.UTF8.GetBytes(fetchPukMessage.ToJson());
 
-        if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes) == true) {
+        if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes)) {
           using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
           cmsBytes = CmsUtils.GenerateDelaySignCmsData(activeToken.Sign(PinType.PIN1, x509AuthCert, hash, mechanism), dataToSign, signedAttributes, DotNetUtilities.FromX509Certificate(x509AuthCert));
         }
@@ -551,7 +551,7 @@ namespace CardMgmt.Processors {
         Message fetchPukMessage = MessageUtils.CreateFetchPukInfo(fetchPukInfoCms);
         byte[] dataToSign = Encoding.UTF8.GetBytes(fetchPukMessage.ToJson());
 
-        if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes) == true) {
+        if (CmsUtils.PrepareDelaySignCmsData(dataToSign, out byte[] hash, out DerSet signedAttributes)) {
           using IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
           Log.Debug("Performing sign operation ({0})", x509AuthCert.Subject);
           var signature = activeToken.Sign(PinType.PIN1, x509AuthCert, hash, mechanism);
@@ -599,7 +599,7 @@ namespace CardMgmt.Processors {
       BlockPinReq blockPinReq = request.GetBody<BlockPinReq>();
 
       int maxLengthPin = this.GetClientConfiguration()?.MaxLengthPin ?? Constants.DefaultMaxLengthPin;
-      int maxLoop = 32;
+      int maxAttempts = 32;
 
       // Validation
       this.tokenToProcess = this.GetToken(blockPinReq.TokenId);
@@ -627,8 +627,8 @@ namespace CardMgmt.Processors {
                 }
               }
 
-              if (attempts > maxLoop) {
-                throw new TokenException(string.Format("Unable to block PIN. Giving up after {0} attempts", maxLoop));
+              if (attempts > maxAttempts) {
+                throw new TokenException(string.Format("Unable to block PIN. Giving up after {0} attempts", maxAttempts));
               }
             }
           }
@@ -691,10 +691,10 @@ namespace CardMgmt.Processors {
 
         // Loop through all available tokens and check the serial number and reader id
         foreach (IToken token in availableTokens) {
-          string tmpReaderId = token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription;
+          string readerId = token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription;
           if (getTokenReq.TokenId != null && getTokenReq.TokenId == token.GetSerialNumber()) {
             foundToken = token;
-          } else if (getTokenReq.ReaderId != null && getTokenReq.ReaderId == token.GetTokenSlots()[PinType.PIN1].GetSlotInfo().SlotDescription) {
+          } else if (getTokenReq.ReaderId != null && getTokenReq.ReaderId == readerId) {
             foundToken = token;
           }
 
@@ -773,46 +773,46 @@ namespace CardMgmt.Processors {
           Certificates = new List<CertificateInfo>(),
         };
 
-        // SO PIN
-        ITokenFlags pinTryCounters = token.GetTokenFlags(PinType.PIN1);
-        PinStatusType status;
+        // PIN1
+        ITokenFlags pin1TryCounters = token.GetTokenFlags(PinType.PIN1);
+        PinStatusType pin1Status;
         if (token.IsPukBlocked(PinType.PIN1)) {
-          status = PinStatusType.PukBlocked;
+          pin1Status = PinStatusType.PukBlocked;
         } else if (token.IsPinBlocked(PinType.PIN1)) {
-          status = PinStatusType.PinBlocked;
+          pin1Status = PinStatusType.PinBlocked;
         } else {
-          status = PinStatusType.PinActive;
+          pin1Status = PinStatusType.PinActive;
         }
 
         tokenInfo.PinInfos.Add(new PinInfo() {
           PinId = PinType.PIN1,
-          Status = status,
-          PinLastTry = pinTryCounters.UserPinFinalTry,
+          Status = pin1Status,
+          PinLastTry = pin1TryCounters.UserPinFinalTry,
         });
 
-        // USER PIN
-        ITokenFlags userPinTryCounters = token.GetTokenFlags(PinType.PIN2);
-        PinStatusType userPinStatus;
+        // PIN2
+        ITokenFlags pin2TryCounters = token.GetTokenFlags(PinType.PIN2);
+        PinStatusType pin2Status;
         if (token.IsPukBlocked(PinType.PIN2)) {
-          userPinStatus = PinStatusType.PukBlocked;
+          pin2Status = PinStatusType.PukBlocked;
         } else if (token.IsPinBlocked(PinType.PIN2)) {
-          userPinStatus = PinStatusType.PinBlocked;
+          pin2Status = PinStatusType.PinBlocked;
         } else {
-          userPinStatus = PinStatusType.PinActive;
+          pin2Status = PinStatusType.PinActive;
         }
 
         tokenInfo.PinInfos.Add(new PinInfo() {
           PinId = PinType.PIN2,
-          Status = userPinStatus,
-          PinLastTry = userPinTryCounters.UserPinFinalTry,
+          Status = pin2Status,
+          PinLastTry = pin2TryCounters.UserPinFinalTry,
         });
 
-        // Certificates belonging to SO PIN
+        // Certificates belonging to PIN1
         foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.PIN1)) {
           tokenInfo.Certificates.Add(new CertificateInfo(x509TokenCertificate, null));
         }
 
-        // Certificates belonging to USER PIN
+        // Certificates belonging to PIN2
         foreach (X509TokenCertificate x509TokenCertificate in token.GetCertificates(PinType.PIN2)) {
           tokenInfo.Certificates.Add(new CertificateInfo(x509TokenCertificate, null));
         }

@@ -17,7 +17,7 @@ namespace CardMgmt.Utils
 	{
 		private static Message CreateMessage(MessageNameType name, MessageType type, object body, string messageId = null, string responseId = null)
 		{
-			Message message = new Message()
+			return new Message()
 			{
 				Header = new MessageHeader()
 				{
@@ -29,7 +29,6 @@ namespace CardMgmt.Utils
 				},
 				Body = body ?? new object()
 			};
-			return message;
 		}
 
 		public static Message CreateEventMessage(MessageNameType name, object body = null)

@@ -7,7 +7,7 @@ namespace CardMgmt.Models.Messages.Cms
     /// <summary>
     /// Control message containing block PIN parameters.
     /// </summary>
-    public class BlockPinReq : JsonData<GetTokenReq>
+    public class BlockPinReq : JsonData<BlockPinReq>
     {
         /// <summary>
         /// Control message containing block Pin parameters.
