@@ -184,7 +184,7 @@ namespace AuthenticationClient.ViewModels
                         // Parse unblock information from CMS service
 
                         PukInfo pukInfo = null;
-                        X509Certificate2 cert = CardMgmtManager.Instance.GetConnectionInfo().Certificate;
+                        X509Certificate2 cmsCertificate = CardMgmtManager.Instance.GetConnectionInfo().Certificate;
                         newPin1 = ((PasswordBox)parameters[0]).SecurePassword;
 
                         if (userToken != null)
@@ -196,7 +196,7 @@ namespace AuthenticationClient.ViewModels
                                 // Decrypt content encryption key
                                 using (IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
                                 {
-                                    byte[] contentEncryptionKey = activeToken.Decrypt(PinType.PIN1, cert, encryptedContentEncryptionKey, mechanism);
+                                    byte[] contentEncryptionKey = activeToken.Decrypt(PinType.PIN1, cmsCertificate, encryptedContentEncryptionKey, mechanism);
                                     byte[] decryptedMessage = CmsUtils.GetCmsDataContent(CmsUtils.PerformDelayDecryptCmsData(encryptedData, contentEncryptionKey, encryptionParameters));
                                     pukInfo = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(decryptedMessage)).GetBody<PukInfo>();
                                 }
@@ -212,7 +212,7 @@ namespace AuthenticationClient.ViewModels
                                     throw new CardMgmtServiceException(String.Format("Token ID received from card management system ({0}) does not match expected token ID ({1})", pukInfo.TokenId, this.userToken.GetSerialNumber()));
                                 }
                                 
-                                PukEntry puk2 = null;
+                                PukEntry pin1Puk = null;
 
                                 // Perform unblock
                                 foreach (PukEntry pukEntry in pukInfo.PukEntries)
@@ -222,7 +222,7 @@ namespace AuthenticationClient.ViewModels
 
                                     if (pukEntry.PinType == Tokens.Models.PinType.PIN1)
                                     {
-                                        puk2 = pukEntry;
+                                        pin1Puk = pukEntry;
                                     }
 
                                     Log.Debug("Unblocking PIN: {0}", pukEntry.PinType);
@@ -230,7 +230,7 @@ namespace AuthenticationClient.ViewModels
                                     userToken.UnblockPIN(pukEntry.PinType, newPin1, pukEntry.Value.ToSecureString());
                                 }
 
-                                if (puk2 == null)
+                                if (pin1Puk == null)
                                 {
                                     throw new CardMgmtServiceException(String.Format("Activation failed since no basic PUK was available for token ({0})", pukInfo.TokenId));
                                 }
@@ -283,9 +283,9 @@ namespace AuthenticationClient.ViewModels
                                     if (loginError == null)
                                     {
                                         bool regAll = true;
-                                        foreach (X509Certificate2 cert2 in regCerts)
+                                        foreach (X509Certificate2 certificate in regCerts)
                                         {
-                                            if (RegistrationUtils.RegisterCertificate(cert2, userToken, ServiceManager.AuthenticationService) == null)
+                                            if (RegistrationUtils.RegisterCertificate(certificate, userToken, ServiceManager.AuthenticationService) == null)
                                                 regAll = false;
                                         }
 

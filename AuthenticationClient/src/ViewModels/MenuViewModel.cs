@@ -8,7 +8,7 @@ namespace AuthenticationClient.ViewModels
         private string userName;
         private string applicationVersion;
 
-        // Custom ssiths url, used when verifying setup
+        // Custom siths url, used when verifying setup
         private string jalvetorTestUrl;
         private string jalvetorTestDisplayText;
 

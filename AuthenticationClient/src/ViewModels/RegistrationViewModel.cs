@@ -133,12 +133,12 @@ namespace AuthenticationClient.ViewModels
                         Log.Debug("Logging out from token");
                         token.Logout(PinType.PIN1);
                     }
-                    catch (Net.Pkcs11Interop.Common.Pkcs11Exception dex)
+                    catch (Net.Pkcs11Interop.Common.Pkcs11Exception e)
                     {
-                        if (dex.RV == Net.Pkcs11Interop.Common.CKR.CKR_USER_NOT_LOGGED_IN)
+                        if (e.RV == Net.Pkcs11Interop.Common.CKR.CKR_USER_NOT_LOGGED_IN)
                             Log.Debug("Logout not needed as user is not loggedin");
                         else
-                            Log.Error("Unexpected error while performing logout: {0}", dex.Message, dex);
+                            Log.Error("Unexpected error while performing logout: {0}", e.Message, e);
                     }
                 }
             }

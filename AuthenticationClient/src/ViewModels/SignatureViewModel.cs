@@ -42,14 +42,14 @@ namespace AuthenticationClient.ViewModels
                 return false;
             }
 
-            bool showSignTransaction = WeakReferenceMessenger.Default.Send<GetSignMessageShownRequest>();
+            bool signMessageShown = WeakReferenceMessenger.Default.Send<GetSignMessageShownRequest>();
             if (ClientConfiguration == null)
             {
                 Log.Error("No client configuration has been set.");
                 return false;
             }
             var pin = (parameter as PasswordBox).SecurePassword;
-            if (showSignTransaction && pin.Length >= ClientConfiguration.MinLengthPin)
+            if (signMessageShown && pin.Length >= ClientConfiguration.MinLengthPin)
                 return true;
             return false;
         }

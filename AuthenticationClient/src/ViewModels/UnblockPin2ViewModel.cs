@@ -88,7 +88,7 @@ namespace AuthenticationClient.ViewModels
                 return false;
             }
             object[] pins = (object[])parameter;
-            SecureString oldPassword = ((PasswordBox)pins[0]).SecurePassword;
+            SecureString pukPassword = ((PasswordBox)pins[0]).SecurePassword;
             SecureString newPassword = ((PasswordBox)pins[1]).SecurePassword;
             SecureString confirmPassword = ((PasswordBox)pins[2]).SecurePassword;
 
@@ -103,7 +103,7 @@ namespace AuthenticationClient.ViewModels
 
             ShowConfirmPinBad = !showConfirmPinGood;
 
-            return showNewPinGood && showConfirmPinGood && oldPassword.Length > 0;
+            return showNewPinGood && showConfirmPinGood && pukPassword.Length > 0;
         }
 
         private void ExecuteUnblockPin2Command(object parameter)

@@ -118,15 +118,15 @@ namespace AuthenticationClient.ViewModels
                 isUnblockPinExecuting = true;
                 Log.Debug("Executing unblock PIN");
                 var pwBoxes = (object[])parameter;
-                var password = ((PasswordBox)pwBoxes[0]).SecurePassword;
-                var finalPasswordSecure = ((PasswordBox)pwBoxes[1]).SecurePassword;
+                var pukSecurePassword = ((PasswordBox)pwBoxes[0]).SecurePassword;
+                var newPinSecurePassword = ((PasswordBox)pwBoxes[1]).SecurePassword;
                 var token = MainViewModel.GetActiveToken(false)?.Token;
                 {
                     if (token != null)
                     {
                         try
                         {
-                            token.UnblockPIN(Tokens.Models.PinType.PIN1, finalPasswordSecure, password);
+                            token.UnblockPIN(Tokens.Models.PinType.PIN1, newPinSecurePassword, pukSecurePassword);
                             MainViewModel.DisplayNotification(Properties.Resources.UnblockPin_UnblockedTitle, Properties.Resources.UnblockPin_Pin1Unblocked, NotificationType.Information, false);
                             unblockPinComplete.Invoke();
                             return;
@@ -175,10 +175,10 @@ namespace AuthenticationClient.ViewModels
                         }
                         finally
                         {
-                            if (password != null)
-                                password.Dispose();
-                            if (finalPasswordSecure != null)
-                                finalPasswordSecure.Dispose();
+                            if (pukSecurePassword != null)
+                                pukSecurePassword.Dispose();
+                            if (newPinSecurePassword != null)
+                                newPinSecurePassword.Dispose();
                         }
                     }
                 }

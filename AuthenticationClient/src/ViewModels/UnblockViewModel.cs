@@ -122,7 +122,7 @@ namespace AuthenticationClient.ViewModels
             // Note, the getter requests the client configuration only once
             if (clientConfiguration == null)
             {
-                clientConfiguration = WeakReferenceMessenger.Default.Send(new GetClientConfigurationRequest()); ;
+                clientConfiguration = WeakReferenceMessenger.Default.Send(new GetClientConfigurationRequest());
             }
             return clientConfiguration;
         }
@@ -486,18 +486,18 @@ namespace AuthenticationClient.ViewModels
                 Log.Debug("Decrypting PUK info CMS: {0}", Base64Utils.Base64Encode(unblockRequest.EncryptedPukInfoCms));
 
                 // Decrypt PUKInfo 
-                if (CmsUtils.PrepareDelayDecryptCmsData(unblockRequest.EncryptedPukInfoCms, out byte[] contentEncryptionAlgoOid, out byte[] contentEncryptionKey, out byte[] authAttributes))
+                if (CmsUtils.PrepareDelayDecryptCmsData(unblockRequest.EncryptedPukInfoCms, out byte[] encryptedData, out byte[] encryptedContentEncryptionKey, out byte[] encryptionParameters))
                 {
                     using (IMechanism mechanism = activeToken.GetTokenSlots()[PinType.PIN1].Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
                     {
-                        byte[] decryptedContentEncryptionKey = activeToken.Decrypt(PinType.PIN1, cmsCertificate, contentEncryptionKey, mechanism);
+                        byte[] decryptedContentEncryptionKey = activeToken.Decrypt(PinType.PIN1, cmsCertificate, encryptedContentEncryptionKey, mechanism);
 
-                        byte[] pukInfoCms = CmsUtils.GetCmsDataContent(
-                            CmsUtils.PerformDelayDecryptCmsData(contentEncryptionAlgoOid, decryptedContentEncryptionKey, authAttributes)
+                        byte[] decryptedMessage = CmsUtils.GetCmsDataContent(
+                            CmsUtils.PerformDelayDecryptCmsData(encryptedData, decryptedContentEncryptionKey, encryptionParameters)
                         );
 
                         // Decode PUKInfo
-                        pukInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<CardMgmt.Models.Message>(Encoding.UTF8.GetString(pukInfoCms)).GetBody<PukInfo>();
+                        pukInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<CardMgmt.Models.Message>(Encoding.UTF8.GetString(decryptedMessage)).GetBody<PukInfo>();
                     }
                 }
             }

@@ -16,7 +16,7 @@ namespace AuthenticationClient.Views {
         }
 
         private void UnblockPinView_Loaded(object sender, RoutedEventArgs e) {
-            this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new System.Action(() => currentPin.Focus()));
+            this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new System.Action(() => puk.Focus()));
         }
 
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e) {
