@@ -170,7 +170,7 @@ namespace CmsServer
                 return (HttpStatusCode.Unauthorized, null);
             }
             PukInfo pukInfo = LookUpPuks(pukFile, JsonConvert.DeserializeObject<FetchPukInfo>(body));
-            return pukInfo != null ? (HttpStatusCode.OK, pukInfo) : (HttpStatusCode.NotFound, (object)null);
+            return pukInfo != null ? (HttpStatusCode.OK, pukInfo) : (HttpStatusCode.NotFound, null);
         }
 
         public void SendRequest(MessageNameType name, JToken body)

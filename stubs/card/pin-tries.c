@@ -44,7 +44,7 @@ static CK_RV card_GetTokenInfo(CK_SLOT_ID slot, CK_TOKEN_INFO_PTR info)
 	CK_RV rv = softhsm->C_GetTokenInfo(slot, info);
 	if (rv == CKR_OK) {
 		pthread_mutex_lock(&mutex);
-		info->flags &= ~(CK_FLAGS) (CKF_USER_PIN_COUNT_LOW | CKF_SO_PIN_COUNT_LOW);
+		info->flags &= ~(CKF_USER_PIN_COUNT_LOW | CKF_SO_PIN_COUNT_LOW);
 		info->flags |= try_flags(*wrong_tries(slot, 0), CKF_USER_PIN_COUNT_LOW, CKF_USER_PIN_FINAL_TRY, CKF_USER_PIN_LOCKED);
 		info->flags |= try_flags(*wrong_tries(slot, 1), CKF_SO_PIN_COUNT_LOW, CKF_SO_PIN_FINAL_TRY, CKF_SO_PIN_LOCKED);
 		pthread_mutex_unlock(&mutex);
